@@ -1,0 +1,110 @@
+using Milavo.Offline.Services.CloudClient;
+using Milavo.Offline.Services.Common;
+using Milavo.Offline.Services.Common.Repositories;
+using Milavo.Offline.Services.SignalR;
+using Milavo.Offline.Shared.Communication;
+using Milavo.Offline.Shared.Communication.DTO.Exams;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using System.Text.Json;
+
+namespace Milavo.Offline.Services.Background;
+
+public class CompletedQService(
+    ILogger<CompletedQService> logger,
+    IServiceScopeFactory scopeFactory,
+    NotificationService notificationService)
+    : BackgroundService
+{
+    private readonly ILogger<CompletedQService> _logger = logger;
+
+    private readonly IServiceScopeFactory _scopeFactory =
+        scopeFactory ?? throw new ArgumentNullException(nameof(scopeFactory));
+
+    private readonly NotificationService _notificationService =
+        notificationService ?? throw new ArgumentNullException(nameof(notificationService));
+
+    /// <summary>
+    /// One scope is created for the whole lifetime of the service. The API service and both
+    /// repositories resolved from it are reused for every queued file.
+    /// </summary>
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        using var scope = _scopeFactory.CreateScope();
+
+        var apiService = scope.ServiceProvider.GetRequiredService<IAPIService>();
+        var accountRepository = scope.ServiceProvider.GetRequiredService<IAccountRepository>();
+        var userRepository = scope.ServiceProvider.GetRequiredService<IUserRepository>();
+
+        // Each tenant has its own queue folder. CreateDirectory does nothing if the folder already
+        // exists.
+        var path = $"C:\\ProgramData\\Data\\tenants\\{TenantTools.TenantID}\\completed\\event-q\\";
+        Directory.CreateDirectory(path);
+
+        while (!stoppingToken.IsCancellationRequested)
+        {
+            if (!_notificationService.IsOnline)
+            {
+                await Task.Delay(TimeSpan.FromSeconds(5), stoppingToken);
+                continue;
+            }
+
+            try
+            {
+                // Delay before processing the next message
+                await Task.Delay(TimeSpan.FromSeconds(1), stoppingToken);
+
+                // Only the newest file by creation time is handled on each pass, so the queue runs
+                // newest first. If that file keeps failing, older files wait until a newer file
+                // arrives or it is removed.
+                var filePath = Directory.GetFiles(path, "*.json", SearchOption.TopDirectoryOnly)
+                        .OrderByDescending(f => new FileInfo(f).CreationTime)
+                        .FirstOrDefault();
+
+                // When the queue is empty, the next check comes after the 1 second delay at the
+                // top of the try.
+                if (filePath == null)
+                    continue;
+
+                var json = await File.ReadAllTextAsync(filePath, stoppingToken);
+                var data = JsonSerializer.Deserialize<CompletedCommand>(json,
+                    new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+
+                // Every failure below throws into the catch. The file is kept and tried again
+                // after the 10 second wait.
+                if (data == null)
+                    throw new Exception($"Failed to deserialize GameEventToCloud " + filePath);
+
+                var user = await userRepository.GetUserAsync(data.User);
+                if (user == null)
+                    throw new Exception($"Failed to get user {data.User}");
+
+                var account = await accountRepository.GetAccountAsync(user.AccountId);
+                if (account == null)
+                    throw new Exception($"Failed to get account {user.AccountId}");
+
+                // The record is posted with the token of the account's main user, not the token of
+                // the user named in the record.
+                var mainUser = userRepository.GetMainUser(account.UID);
+                if (mainUser == null)
+                    throw new Exception($"Failed to get main user for account " + account.Name);
+
+
+                await apiService.PostCompleted(mainUser.Token, data);
+
+                // The file is deleted only after the post returns. If the process stops between
+                // the post and the delete, the same record is sent again.
+                File.Delete(filePath);
+            }
+            catch (Exception ex)
+            {
+                // This delay uses the stopping token, so a shutdown here throws out of
+                // ExecuteAsync.
+                _logger.LogError(ex, "An error occurred while processing completed q");
+                // Delay before retrying after an error
+                await Task.Delay(TimeSpan.FromSeconds(10), stoppingToken);
+            }
+        }
+    }
+}

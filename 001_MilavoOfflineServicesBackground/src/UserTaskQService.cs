@@ -1,0 +1,93 @@
+using Milavo.Offline.Services.CloudClient;
+using Milavo.Offline.Services.CloudClient.Models;
+using Milavo.Offline.Services.Common.Entities;
+using Milavo.Offline.Services.Common.Repositories;
+using Milavo.Offline.Services.SignalR;
+using Milavo.Offline.Shared.Communication;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using System.Text.Json;
+
+namespace Milavo.Offline.Services.Background
+{
+	/// <summary>
+	/// Uploads queued task submissions, stored as JSON files in the tenant's event-q folder, one
+	/// file per pass while online.
+	/// </summary>
+	public class UserTaskQService : BackgroundService
+	{
+		private readonly ILogger<UserTaskQService> _logger;
+		private readonly IServiceScopeFactory _scopeFactory;
+		private readonly NotificationService _notificationService;
+
+		public UserTaskQService(
+			ILogger<UserTaskQService> logger,
+			IServiceScopeFactory scopeFactory,
+			NotificationService notificationService)
+		{
+			_logger = logger ?? throw new ArgumentNullException(nameof(logger));
+			_scopeFactory = scopeFactory ?? throw new ArgumentNullException(nameof(scopeFactory));
+			_notificationService = notificationService ?? throw new ArgumentNullException(nameof(notificationService));
+		}
+
+		protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+		{
+			using var scope = _scopeFactory.CreateScope();
+			var apiService = scope.ServiceProvider.GetRequiredService<IAPIService>();
+			var accountRepository = scope.ServiceProvider.GetRequiredService<IAccountRepository>();
+			var userRepository = scope.ServiceProvider.GetRequiredService<IUserRepository>();
+
+			string path = $"C:\\ProgramData\\Data\\tenants\\{TenantTools.TenantID}\\tasks\\event-q\\";
+			Directory.CreateDirectory(path);
+			while (!stoppingToken.IsCancellationRequested)
+			{
+				if (!_notificationService.IsOnline)
+				{
+					await Task.Delay(TimeSpan.FromSeconds(5), stoppingToken);
+					continue;
+				}
+				try
+				{
+					// Sleep a little before processing to allow file system activity to finish
+					await Task.Delay(TimeSpan.FromSeconds(1), stoppingToken);
+
+					// Takes the newest file first (by creation time), so older files wait until
+					// newer ones are gone.
+					string? filePath = Directory.GetFiles(path, "*.json", SearchOption.TopDirectoryOnly).OrderByDescending(f => new FileInfo(f).CreationTime).FirstOrDefault();
+
+					if (filePath == null)
+						continue;
+
+					// Usage posted event
+					string json = await File.ReadAllTextAsync(filePath, stoppingToken);
+					// A file that fails to parse or resolve is never deleted. It stays newest, so
+					// it is retried every 10 seconds and blocks older files behind it.
+					var data = JsonSerializer.Deserialize<UserTaskFromLocalApp>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
+						?? throw new Exception($"Failed to deserialize UserTaskFromLocalApp: {filePath}");
+
+					User? child = await userRepository.GetUserAsync(data.UserUid)
+						?? throw new Exception($"Failed to get user {data.UserUid}");
+					Account? account = await accountRepository.GetAccountAsync(child.AccountId)
+						?? throw new Exception($"Failed to get account {child.AccountId}");
+					// The upload uses the token of the account's Parent user, not the token of the
+					// submitting user.
+					User? mainUser = account.Users.FirstOrDefault(u => u.Type == UserType.Parent)
+						?? throw new Exception("Failed to get main user for account " + account.Name);
+
+					// The file is deleted only after the post succeeds. If the post succeeds but
+					// the delete fails, the same file is uploaded again on the next pass.
+					await apiService.PostUserTask(mainUser.Token, data);
+
+					// Delete file after successful processing
+					File.Delete(filePath);
+				}
+				catch (Exception ex)
+				{
+					_logger.LogError(ex, "An error occurred while processing user-task queue");
+					await Task.Delay(TimeSpan.FromSeconds(10), stoppingToken);
+				}
+			}
+		}
+	}
+}
