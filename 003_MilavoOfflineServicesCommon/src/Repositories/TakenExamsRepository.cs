@@ -23,12 +23,12 @@ namespace Milavo.Offline.Services.Common.Repositories
         
         /// <summary>
         /// Takes the smallest stored ID and steps 13 below it, so each new local ID is lower than
-        /// every existing one. For example, a minimum of -5 gives -18. MinAsync throws on an empty
-        /// table, so at least one row must already exist.
+        /// every existing one. For example, a minimum of -5 gives -18. An empty table counts as a
+        /// minimum of 0, so the first local ID is -13.
         /// </summary>
         public async Task<int> GetNextLocalID()
         {
-            int maxID = await _context.TakenExams.MinAsync(te=>te.ID);
+            int maxID = await _context.TakenExams.MinAsync(te=>(int?)te.ID) ?? 0;
             return maxID-13;
         }
 

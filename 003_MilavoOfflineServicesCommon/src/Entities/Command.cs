@@ -1,0 +1,11 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace Milavo.Offline.Services.Common.Entities
+{
+    public class Command
+    {
+        [Key]
+        public Guid Key { get; set; }
+        public DateTime Created { get; set; }
+    }
+}
