@@ -1,6 +1,5 @@
 using Milavo.Offline.Services.Common;
 using Milavo.Offline.Services.SignalR;
-using Milavo.Offline.Shared.Communication.DTO.Commands;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using System.Text.Json;

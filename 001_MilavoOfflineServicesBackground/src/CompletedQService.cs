@@ -39,7 +39,7 @@ public class CompletedQService(
 
         // Each tenant has its own queue folder. CreateDirectory does nothing if the folder already
         // exists.
-        var path = $"C:\\ProgramData\\Data\\tenants\\{TenantTools.TenantID}\\completed\\event-q\\";
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Data", "tenants", TenantTools.TenantID.ToString(), "completed", "event-q");
         Directory.CreateDirectory(path);
 
         while (!stoppingToken.IsCancellationRequested)

@@ -39,7 +39,7 @@ public class ExamQService(
 
         // Exam results are queued in a per-tenant folder. CreateDirectory does nothing if the
         // folder already exists.
-        var path = $"C:\\ProgramData\\Data\\tenants\\{TenantTools.TenantID}\\exams\\event-q\\";
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Data", "tenants", TenantTools.TenantID.ToString(), "exams", "event-q");
         Directory.CreateDirectory(path);
 
         while (!stoppingToken.IsCancellationRequested)

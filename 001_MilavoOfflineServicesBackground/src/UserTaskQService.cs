@@ -38,7 +38,7 @@ namespace Milavo.Offline.Services.Background
 			var accountRepository = scope.ServiceProvider.GetRequiredService<IAccountRepository>();
 			var userRepository = scope.ServiceProvider.GetRequiredService<IUserRepository>();
 
-			string path = $"C:\\ProgramData\\Data\\tenants\\{TenantTools.TenantID}\\tasks\\event-q\\";
+			string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Data", "tenants", TenantTools.TenantID.ToString(), "tasks", "event-q");
 			Directory.CreateDirectory(path);
 			while (!stoppingToken.IsCancellationRequested)
 			{

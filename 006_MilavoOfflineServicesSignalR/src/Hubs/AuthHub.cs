@@ -4,7 +4,6 @@ using Milavo.Offline.Services.CloudClient;
 using Milavo.Offline.Services.CloudClient.Models;
 using Milavo.Offline.Services.Common.Entities;
 using Milavo.Offline.Services.Common.Repositories;
-using Milavo.Offline.Services.Storage;
 using Milavo.Offline.Shared.Communication;
 using Milavo.Offline.Shared.Communication.DTO;
 using Milavo.Offline.Shared.Communication.DTO.Exams;
@@ -16,6 +15,8 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
+using UserType = Milavo.Offline.Services.Common.Entities.UserType;
+using UserTaskStatuses = Milavo.Offline.Services.Common.Entities.UserTaskStatuses;
 
 namespace Milavo.Offline.Services.SignalR.Hubs;
 
@@ -484,7 +485,7 @@ public class AuthHub : Hub
         try
         {
             Guid uid = Guid.NewGuid();
-            string root = $@"C:\ProgramData\Data\tenants\{TenantTools.TenantID}\tasks";
+            string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Data", "tenants", TenantTools.TenantID.ToString(), "tasks");
             string qDir = System.IO.Path.Combine(root, "event-q");
             System.IO.Directory.CreateDirectory(qDir);
 
@@ -518,7 +519,7 @@ public class AuthHub : Hub
                 Text = payload.Text,
                 Filename = payload.Filename,
                 Created = payload.Created,
-                StatusID = UserTaskStatuses.Saved       // 1
+                StatusID = UserTaskStatuses.Submited    // 1
             };
 
             await _userTaskRepository.AddUserTaskAsync(localTask);
@@ -596,7 +597,7 @@ public class AuthHub : Hub
         {
             if (exam is not null)
             {
-                var path = $@"C:\ProgramData\Data\tenants\{TenantTools.TenantID}\exams\event-q\{exam.Uid}.json";
+                var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Data", "tenants", TenantTools.TenantID.ToString(), "exams", "event-q", $"{exam.Uid}.json");
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 await File.WriteAllTextAsync(path, JsonSerializer.Serialize(exam, new JsonSerializerOptions
                 {
@@ -637,7 +638,7 @@ public class AuthHub : Hub
 
     public async Task Completed(int courseId, Guid accountUID, int unit, Guid user, bool value)
     {
-        var path = $@"C:\ProgramData\Data\tenants\{TenantTools.TenantID}\completed\event-q\{Guid.NewGuid()}.json";
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Data", "tenants", TenantTools.TenantID.ToString(), "completed", "event-q", $"{Guid.NewGuid()}.json");
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         await File.WriteAllTextAsync(path, JsonSerializer.Serialize(new CompletedCommand
         {
