@@ -9,7 +9,7 @@ public class MapperProfile : Profile
     public MapperProfile()
     {
         // These maps copy members by matching names from cloud response models to local entities.
-        CreateMap<CoursesResponse, Course>();
+        CreateMap<CoursesResponse, Common.Entities.Course>();
         CreateMap<CloudClient.Models.Unit, Common.Entities.Unit>();
         CreateMap<CloudClient.Models.Chapter, Common.Entities.Chapter>();
         CreateMap<CloudClient.Models.Video, Common.Entities.Video>();
