@@ -26,17 +26,10 @@ public class CompletedQService(
         notificationService ?? throw new ArgumentNullException(nameof(notificationService));
 
     /// <summary>
-    /// One scope is created for the whole lifetime of the service. The API service and both
-    /// repositories resolved from it are reused for every queued file.
+    /// Each queued file gets a fresh scope, so a token renewed elsewhere is read anew.
     /// </summary>
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        using var scope = _scopeFactory.CreateScope();
-
-        var apiService = scope.ServiceProvider.GetRequiredService<IAPIService>();
-        var accountRepository = scope.ServiceProvider.GetRequiredService<IAccountRepository>();
-        var userRepository = scope.ServiceProvider.GetRequiredService<IUserRepository>();
-
         // Each tenant has its own queue folder. CreateDirectory does nothing if the folder already
         // exists.
         var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Data", "tenants", TenantTools.TenantID.ToString(), "completed", "event-q");
@@ -67,6 +60,10 @@ public class CompletedQService(
                 if (filePath == null)
                     continue;
 
+                using var scope = _scopeFactory.CreateScope();
+                var apiService = scope.ServiceProvider.GetRequiredService<IAPIService>();
+                var accountRepository = scope.ServiceProvider.GetRequiredService<IAccountRepository>();
+                var userRepository = scope.ServiceProvider.GetRequiredService<IUserRepository>();
                 var json = await File.ReadAllTextAsync(filePath, stoppingToken);
                 var data = JsonSerializer.Deserialize<CompletedCommand>(json,
                     new JsonSerializerOptions { PropertyNameCaseInsensitive = true });

@@ -26,17 +26,10 @@ public class ExamQService(
         notificationService ?? throw new ArgumentNullException(nameof(notificationService));
 
     /// <summary>
-    /// One scope serves the whole service lifetime, so the API service and repositories are shared
-    /// by every exam file.
+    /// Each exam file gets a fresh scope, so a token renewed elsewhere is read anew.
     /// </summary>
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        using var scope = _scopeFactory.CreateScope();
-
-        var apiService = scope.ServiceProvider.GetRequiredService<IAPIService>();
-        var accountRepository = scope.ServiceProvider.GetRequiredService<IAccountRepository>();
-        var userRepository = scope.ServiceProvider.GetRequiredService<IUserRepository>();
-
         // Exam results are queued in a per-tenant folder. CreateDirectory does nothing if the
         // folder already exists.
         var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Data", "tenants", TenantTools.TenantID.ToString(), "exams", "event-q");
@@ -65,6 +58,10 @@ public class ExamQService(
                 if (filePath == null)
                     continue;
 
+                using var scope = _scopeFactory.CreateScope();
+                var apiService = scope.ServiceProvider.GetRequiredService<IAPIService>();
+                var accountRepository = scope.ServiceProvider.GetRequiredService<IAccountRepository>();
+                var userRepository = scope.ServiceProvider.GetRequiredService<IUserRepository>();
                 var json = await File.ReadAllTextAsync(filePath, stoppingToken);
                 var data = JsonSerializer.Deserialize<UserExamFromLocalApp>(json,
                     new JsonSerializerOptions { PropertyNameCaseInsensitive = true });

@@ -33,11 +33,6 @@ namespace Milavo.Offline.Services.Background
 
 		protected override async Task ExecuteAsync(CancellationToken stoppingToken)
 		{
-			using var scope = _scopeFactory.CreateScope();
-			var apiService = scope.ServiceProvider.GetRequiredService<IAPIService>();
-			var accountRepository = scope.ServiceProvider.GetRequiredService<IAccountRepository>();
-			var userRepository = scope.ServiceProvider.GetRequiredService<IUserRepository>();
-
 			string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Data", "tenants", TenantTools.TenantID.ToString(), "tasks", "event-q");
 			Directory.CreateDirectory(path);
 			while (!stoppingToken.IsCancellationRequested)
@@ -58,6 +53,12 @@ namespace Milavo.Offline.Services.Background
 
 					if (filePath == null)
 						continue;
+
+					// A fresh scope per file, so a token renewed elsewhere is read anew.
+					using var scope = _scopeFactory.CreateScope();
+					var apiService = scope.ServiceProvider.GetRequiredService<IAPIService>();
+					var accountRepository = scope.ServiceProvider.GetRequiredService<IAccountRepository>();
+					var userRepository = scope.ServiceProvider.GetRequiredService<IUserRepository>();
 
 					// Usage posted event
 					string json = await File.ReadAllTextAsync(filePath, stoppingToken);
