@@ -40,8 +40,7 @@ namespace Milavo.Offline.Services.Background
 			_logger.LogInformation("UsageSyncService is starting.");
 
 			// One scope lives for the whole service lifetime, so the repositories and the
-			// DbContext are shared across every cycle and their tracked entities build up between
-			// cycles.
+			// DbContext are shared across every cycle.
 			using var scope = _scopeFactory.CreateScope();
 			var accountRepository = scope.ServiceProvider.GetRequiredService<IAccountRepository>();
 			var courseRepository = scope.ServiceProvider.GetRequiredService<ICourseRepository>();
@@ -56,8 +55,6 @@ namespace Milavo.Offline.Services.Background
 			var apiService = scope.ServiceProvider.GetRequiredService<IAPIService>();
 
 
-			// There is no delay after an exception, so a repeating failure in the online branch
-			// loops with no wait between attempts.
 			while (!stoppingToken.IsCancellationRequested)
 			{
 				// If we are offline - just send messages for local data and skip remote sync.
@@ -101,11 +98,13 @@ namespace Milavo.Offline.Services.Background
 				try
 				{
 					_logger.LogInformation("UsageSyncService is doing background work.");
+					// Forget the last cycle's rows, so tokens and rows changed elsewhere are read anew.
+					db.ChangeTracker.Clear();
 
 					var accounts = await accountRepository.GetAllAccountsAsync();
 					foreach (var account in accounts)
 					{
-						var courses = await courseRepository.GetAllCoursesAsync();
+						var courses = account.Courses.ToList();
 						foreach (var course in courses)
 						{
 							// The main user is looked up once per course, not once per account.
@@ -297,6 +296,7 @@ namespace Milavo.Offline.Services.Background
 				catch (Exception ex)
 				{
 					_logger.LogError(ex, "An error occurred while doing background work.");
+					await Task.Delay(TimeSpan.FromSeconds(5), stoppingToken);
 				}
 
 				_logger.LogInformation("UsageSyncService cycle completed.");
