@@ -104,7 +104,7 @@ namespace Milavo.Offline.Services.Background
 					var accounts = await accountRepository.GetAllAccountsAsync();
 					foreach (var account in accounts)
 					{
-						var courses = account.Courses.ToList();
+						var courses = await courseRepository.GetAllCoursesAsync();
 						foreach (var course in courses)
 						{
 							// The main user is looked up once per course, not once per account.
