@@ -246,7 +246,7 @@ namespace Milavo.Offline.Services.Background
 								{
 									if (!courseUnitIds.Contains(rt.UnitID)) continue;
 
-									var local = localCourseTasks.FirstOrDefault(t => t.ID == rt.ID);
+									var local = localCourseTasks.FirstOrDefault(t => t.ID == rt.ID) ?? await userTaskRepository.GetUserTaskAsync(rt.ID);
 									if (local == null)
 									{
 										local = new UserTask { ID = rt.ID };

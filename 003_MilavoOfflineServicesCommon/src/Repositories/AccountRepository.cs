@@ -14,7 +14,7 @@ public class AccountRepository : IAccountRepository
         /// </summary>
         private static readonly Func<MainDbContext, Guid, IAsyncEnumerable<Account>> _getAccountCompiled =
         EF.CompileAsyncQuery((MainDbContext context, Guid accountId) =>
-            context.Accounts.Where(a => a.UID == accountId));
+            context.Accounts.AsNoTracking().Where(a => a.UID == accountId));
 
     public AccountRepository(MainDbContext context)
     {
