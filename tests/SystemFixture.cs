@@ -1,5 +1,12 @@
 using System.Diagnostics;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Milavo.Offline.Services.CloudClient;
+using Milavo.Offline.Services.Common.Contexts;
+using Milavo.Offline.Services.Common.Repositories;
 using Milavo.Offline.Shared.Communication;
+using Milavo.Offline.Shared.Communication.DTO;
 
 namespace Milavo.Tests;
 
@@ -119,4 +126,54 @@ public sealed class SystemFixture : IAsyncLifetime
 [CollectionDefinition("system")]
 public class SystemCollection : ICollectionFixture<SystemFixture>
 {
+}
+
+/// <summary>
+/// What the end-to-end tests share: the real Client as the apps register it, the server's database
+/// and a cloud session of the test's own to read back what the stand-in holds.
+/// </summary>
+public abstract class SystemTest
+{
+    public const string ParentA = "parent.a@example.com", PasswordA = "secretA1";
+    public static readonly Guid AccountA = Guid.Parse("aaaaaaaa-0000-0000-0000-000000000001");
+    public static readonly Guid ParentAUid = Guid.Parse("aaaaaaaa-0000-0000-0000-000000000011");
+    public static readonly Guid Noa = Guid.Parse("aaaaaaaa-0000-0000-0000-000000000012");
+
+    protected readonly SystemFixture Fixture;
+    protected readonly IServiceProvider Services;
+    protected readonly IClient Hub;
+    protected readonly ITokenStorageService Tokens;
+
+    protected SystemTest(SystemFixture fixture)
+    {
+        Fixture = fixture;
+        Services = new ServiceCollection().AddLogging().AddCommunication().BuildServiceProvider();
+        Hub = Services.GetRequiredService<IClient>();
+        Tokens = Services.GetRequiredService<ITokenStorageService>();
+    }
+
+    /// <summary>
+    /// Logs in through the hub (which also stores fresh cloud tokens on the server) and keeps the
+    /// account's token, as the client app does.
+    /// </summary>
+    protected async Task<AccountDTO> LoginAsync(string user = ParentA, string password = PasswordA)
+    {
+        var account = await Hub.AccountLoginAsync(user, password);
+        Tokens.SaveTokenAsync(account.Uid);
+        Assert.True(await SystemFixture.EventuallyAsync(async () => await Tokens.GetTokenAsync() == account.Uid, 5));
+        return account;
+    }
+
+    protected MainDbContext Db() =>
+        new(new DbContextOptionsBuilder<MainDbContext>().UseSqlite($"Data Source={Path.Combine(Fixture.ServerFolder, "milavo.db")}").Options);
+
+    /// <summary>
+    /// A cloud session of the test's own; it never goes stale, so its user store stays empty.
+    /// </summary>
+    protected static async Task<(APIService Api, string Token)> CloudAsync()
+    {
+        var users = new UserRepository(new MainDbContext(new DbContextOptionsBuilder<MainDbContext>().UseSqlite("Data Source=:memory:").Options));
+        var api = new APIService(new HttpClient { BaseAddress = new Uri(SystemFixture.CloudApi) }, NullLogger<APIService>.Instance, users);
+        return (api, (await api.LoginAsync(ParentA, PasswordA)).AccessToken);
+    }
 }
