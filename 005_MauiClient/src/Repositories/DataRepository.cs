@@ -156,6 +156,7 @@ namespace MauiClient.Repositories
         public async Task<AccountDTO?> LoadAccount(string username, string password)
         {
             Account = await _client.AccountLoginAsync(username, password);
+            if (Account != null) _tokenStorage.SaveTokenAsync(Account.Uid);
             return Account;
         }
         /// <summary>

@@ -5,14 +5,14 @@ namespace MauiClient.Views;
 public partial class MiniCourseView2 : ContentView
 {
     /// <summary>
-    /// Owner type is given as MiniCourseView, not this class; a tap fires Command only when
+    /// Registered with this class as owner type; a tap fires Command only when
     /// CanExecute returns true for CommandParameter.
     /// </summary>
     public static readonly BindableProperty CommandProperty =
-        BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(MiniCourseView), null);
+        BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(MiniCourseView2), null);
 
     public static readonly BindableProperty CommandParameterProperty =
-        BindableProperty.Create(nameof(CommandParameter), typeof(object), typeof(MiniCourseView), null);
+        BindableProperty.Create(nameof(CommandParameter), typeof(object), typeof(MiniCourseView2), null);
 
     public ICommand Command
     {
