@@ -2,6 +2,8 @@ using System.Diagnostics;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
+using MauiClient;
+using MauiDispatcher;
 using Milavo.Offline.Services.CloudClient;
 using Milavo.Offline.Services.Common.Contexts;
 using Milavo.Offline.Services.Common.Repositories;
@@ -129,7 +131,24 @@ public class SystemCollection : ICollectionFixture<SystemFixture>
 }
 
 /// <summary>
-/// What the end-to-end tests share: the real Client as the apps register it, the server's database
+/// The client app as MauiProgram builds it, once for the whole run, with the dispatcher stand-in:
+/// its one Client serves every end-to-end test, as it serves the app.
+/// </summary>
+public static class ClientApp
+{
+    static readonly Lazy<MauiApp> App = new(() =>
+    {
+        DispatcherProvider.SetCurrent(new InlineDispatcherProvider());
+        var app = MauiProgram.CreateMauiApp();
+        app.Services.GetRequiredService<IApplication>();
+        return app;
+    });
+
+    public static IServiceProvider Services => App.Value.Services;
+}
+
+/// <summary>
+/// What the end-to-end tests share: the real Client as the client app registers it, the server's database
 /// and a cloud session of the test's own to read back what the stand-in holds.
 /// </summary>
 public abstract class SystemTest
@@ -147,7 +166,7 @@ public abstract class SystemTest
     protected SystemTest(SystemFixture fixture)
     {
         Fixture = fixture;
-        Services = new ServiceCollection().AddLogging().AddCommunication().BuildServiceProvider();
+        Services = ClientApp.Services;
         Hub = Services.GetRequiredService<IClient>();
         Tokens = Services.GetRequiredService<ITokenStorageService>();
     }
