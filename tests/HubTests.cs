@@ -94,6 +94,18 @@ public class HubTests(SystemFixture fixture) : SystemTest(fixture)
     }
 
     [Fact]
+    public async Task Client_RetriesItsStart_UntilTheServerAnswers()
+    {
+        Fixture.StopServer();
+        var restart = Fixture.StartServerAsync();
+
+        await Hub.StartConnectionAsync();
+
+        await restart;
+        Assert.Equal(AccountA, (await LoginAsync()).Uid);
+    }
+
+    [Fact]
     public async Task SetUnitSync_MarksThenUnmarksTheUnitAtTheCloud()
     {
         await LoginAsync();

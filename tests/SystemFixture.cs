@@ -89,15 +89,26 @@ public sealed class SystemFixture : IAsyncLifetime
             if (Directory.Exists(queue)) Directory.Delete(queue, recursive: true);
         }
         await StartCloudAsync();
+        await StartServerAsync();
+    }
+
+    public async Task StartServerAsync()
+    {
         _server = Start(Built("Server", "Server.dll"), ServerFolder, $"--CloudApi {CloudApi}", Path.Combine(ServerFolder, "server.log"));
         await WaitUntilAnswersAsync(ServerBase);
+    }
+
+    public void StopServer()
+    {
+        _server?.Kill(entireProcessTree: true);
+        _server?.WaitForExit();
+        _server = null;
     }
 
     public Task DisposeAsync()
     {
         StopCloud();
-        _server?.Kill(entireProcessTree: true);
-        _server?.WaitForExit();
+        StopServer();
         return Task.CompletedTask;
     }
 

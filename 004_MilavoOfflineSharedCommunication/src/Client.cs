@@ -67,8 +67,6 @@ public class Client : IClient
 
 	public async Task StartConnectionAsync()
 	{
-		var httpClientHandler = new HttpClientHandler();
-
 		// Any earlier connection is disposed before a new one is built, so its handlers and Closed
 		// callback stop firing; disposal errors are ignored because the old connection is
 		// discarded either way.
@@ -82,7 +80,7 @@ public class Client : IClient
 		_connection = new HubConnectionBuilder()
 			.WithUrl($"http://127.0.0.1:{TenantTools.TenantPort}/authhub", options =>
 			{
-				options.HttpMessageHandlerFactory = _ => httpClientHandler;
+				options.HttpMessageHandlerFactory = _ => new HttpClientHandler();
 			})
 			.ConfigureLogging(logging =>
 			{
