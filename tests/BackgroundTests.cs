@@ -111,11 +111,13 @@ public class BackgroundTests(SystemFixture fixture) : SystemTest(fixture)
         }
         Assert.True(await SystemFixture.EventuallyAsync(() => { using var db = Db(); return !db.CompletedUnits.Any(c => c.UnitID == 122 && c.UserUID == Noa); }));
 
-        await Hub.StartConnectionAsync();
-        Client.TakenExams.Clear();
+        bool? online = null;
+        Hub.OnlineStatus += value => online = value;
         Fixture.StopCloud();
         try
         {
+            Assert.True(await SystemFixture.EventuallyAsync(() => online == false, 20));
+            Client.TakenExams.Clear();
             Assert.True(await SystemFixture.EventuallyAsync(() => Client.TakenExams.Any(t => t.TotalDuration == 77), 30));
         }
         finally

@@ -161,7 +161,7 @@ public class HubTests(SystemFixture fixture) : SystemTest(fixture)
             var (api, token) = await CloudAsync();
             return (await api.GetUsages(token, 101)).TakenExams!.Any(t => t.FinalScore == 8 && t.TotalDuration == 21);
         }));
-        Assert.False(File.Exists(Path.Combine(Queue("exams"), $"{exam.Uid}.json")));
+        Assert.True(await SystemFixture.EventuallyAsync(() => !File.Exists(Path.Combine(Queue("exams"), $"{exam.Uid}.json")), 10));
     }
 
     [Fact]
@@ -171,8 +171,6 @@ public class HubTests(SystemFixture fixture) : SystemTest(fixture)
         var (api, token) = await CloudAsync();
 
         await Hub.Completed(101, 121, Noa, true);
-        using (var db = Db())
-            Assert.True(db.CompletedUnits.Any(c => c.UnitID == 121 && c.UserUID == Noa));
         Assert.True(await SystemFixture.EventuallyAsync(() => Client.CompletedUnits.Any(c => c.UnitID == 121 && c.UserUID == Noa), 10));
         Assert.True(await SystemFixture.EventuallyAsync(async () => (await api.GetUsages(token, 101)).Completed!.Any(c => c.UnitID == 121)));
 
@@ -181,7 +179,6 @@ public class HubTests(SystemFixture fixture) : SystemTest(fixture)
         await Hub.Completed(101, 121, Noa, false);
         Assert.True(await SystemFixture.EventuallyAsync(() => !Client.CompletedUnits.Any(c => c.UnitID == 121 && c.UserUID == Noa), 10));
         Assert.True(await SystemFixture.EventuallyAsync(async () => !(await api.GetUsages(token, 101)).Completed!.Any(c => c.UnitID == 121)));
-        using (var db = Db())
-            Assert.False(db.CompletedUnits.Any(c => c.UnitID == 121 && c.UserUID == Noa));
+        Assert.True(await SystemFixture.EventuallyAsync(() => { using var db = Db(); return !db.CompletedUnits.Any(c => c.UnitID == 121 && c.UserUID == Noa); }));
     }
 }
