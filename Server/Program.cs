@@ -21,7 +21,7 @@ builder.Services.AddHttpClient<IAPIService, APIService>(c =>
     c.BaseAddress = new Uri(builder.Configuration["CloudApi"] ?? TenantTools.TenantAPIHost));
 builder.Services.AddSingleton<NotificationService>();
 builder.Services.AddAutoMapper([typeof(AutoMapperProfile)]);
-builder.Services.AddSignalR();
+builder.Services.AddSignalR(o => o.MaximumReceiveMessageSize = null);
 builder.Services.AddBackgroundServices();
 
 var app = builder.Build();

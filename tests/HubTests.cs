@@ -124,7 +124,7 @@ public class HubTests(SystemFixture fixture) : SystemTest(fixture)
         await LoginAsync();
         string name = $"answer-{Guid.NewGuid():N}.txt";
 
-        await Hub.SubmitTask(101, 111, Noa, "my answer"u8.ToArray(), name, "done");
+        await Hub.SubmitTask(101, 111, Noa, new byte[100 * 1024], name, "done");
 
         Assert.True(Directory.GetFiles(Queue("tasks")).Any(f => File.ReadAllText(f).Contains(name)) || await PostedTaskAsync(name));
         using (var db = Db())
