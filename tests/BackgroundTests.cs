@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
+using Milavo.Offline.Services.CloudClient.Models;
 using Milavo.Offline.Services.Common;
 using Milavo.Offline.Services.Common.Entities;
 using Milavo.Offline.Shared.Communication;
@@ -80,7 +81,7 @@ public class BackgroundTests(SystemFixture fixture) : SystemTest(fixture)
     }
 
     [Fact]
-    public async Task GameEventFile_IsPostedToTheCloud_AndDeleted()
+    public async Task GameEventFile_IsPostedToTheCloud_AndDeleted_AndNewerFilesThatCannotBeReadAreSetAside()
     {
         await LoginAsync();
         var game = new GameEventToCloud { Uid = Guid.NewGuid(), GameUID = Guid.Parse("eeeeeeee-0000-0000-0000-000000000122"), UnitID = 122, UserUid = Noa, Event = "won", Score = 7, Created = DateTime.UtcNow };
@@ -88,8 +89,22 @@ public class BackgroundTests(SystemFixture fixture) : SystemTest(fixture)
         Directory.CreateDirectory(queue);
         string file = Path.Combine(queue, $"{game.Uid}.json");
         File.WriteAllText(file, JsonSerializer.Serialize(game, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
+        // Each queue is taken newest first: a newer file that never can be read, or names no
+        // stored user, must not hold back the files behind it.
+        await Task.Delay(100);
+        var unreadable = new List<string>();
+        foreach (var kind in new[] { "games", "exams", "completed", "tasks" })
+        {
+            string folder = Path.Combine(SystemFixture.QueueRoot, kind, "event-q");
+            Directory.CreateDirectory(folder);
+            unreadable.Add(Path.Combine(folder, $"malformed-{Guid.NewGuid()}.json"));
+            File.WriteAllText(unreadable[^1], "{ not json");
+            unreadable.Add(Path.Combine(folder, $"unknown-user-{Guid.NewGuid()}.json"));
+            File.WriteAllText(unreadable[^1], $$"""{"user":"{{Guid.NewGuid()}}","userUid":"{{Guid.NewGuid()}}","unit":111,"unitID":111}""");
+        }
 
         Assert.True(await SystemFixture.EventuallyAsync(() => !File.Exists(file)));
+        Assert.True(await SystemFixture.EventuallyAsync(() => unreadable.All(f => !File.Exists(f) && File.Exists(f + ".failed"))));
         var (_, token) = await CloudAsync();
         using var http = new HttpClient();
         http.DefaultRequestHeaders.Authorization = new("Bearer", token);
@@ -110,6 +125,15 @@ public class BackgroundTests(SystemFixture fixture) : SystemTest(fixture)
             db.SaveChanges();
         }
         Assert.True(await SystemFixture.EventuallyAsync(() => { using var db = Db(); return !db.CompletedUnits.Any(c => c.UnitID == 122 && c.UserUID == Noa); }));
+
+        // A learner's task, once stored, is found again on later cycles, and the courses after
+        // its own still sync (the completion comes after the cycle that stored the task).
+        string task = $"learner-{Guid.NewGuid():N}.txt";
+        await api.PostUserTask(token, new UserTaskFromLocalApp { Uid = Guid.NewGuid(), UnitID = 111, UserUid = Noa, Created = DateTime.UtcNow, Text = "", Filename = task, FileBase64 = "" });
+        Assert.True(await SystemFixture.EventuallyAsync(() => { using var db = Db(); return db.UserTasks.Any(t => t.Filename == task && t.ID > 0); }));
+        await Task.Delay(TimeSpan.FromSeconds(3));
+        await api.PostCompleted(token, new CompletedCommand { Unit = 211, User = Noa, Value = true });
+        Assert.True(await SystemFixture.EventuallyAsync(() => { using var db = Db(); return db.CompletedUnits.Any(c => c.UnitID == 211 && c.UserUID == Noa); }));
 
         bool? online = null;
         Hub.OnlineStatus += value => online = value;

@@ -43,15 +43,16 @@ public class CompletedQService(
                 continue;
             }
 
+            string? filePath = null;
             try
             {
                 // Delay before processing the next message
                 await Task.Delay(TimeSpan.FromSeconds(1), stoppingToken);
 
                 // Only the newest file by creation time is handled on each pass, so the queue runs
-                // newest first. If that file keeps failing, older files wait until a newer file
-                // arrives or it is removed.
-                var filePath = Directory.GetFiles(path, "*.json", SearchOption.TopDirectoryOnly)
+                // newest first. If a post of that file keeps failing, older files wait until a newer
+                // file arrives or it is removed.
+                filePath = Directory.GetFiles(path, "*.json", SearchOption.TopDirectoryOnly)
                         .OrderByDescending(f => new FileInfo(f).CreationTime)
                         .FirstOrDefault();
 
@@ -68,24 +69,25 @@ public class CompletedQService(
                 var data = JsonSerializer.Deserialize<CompletedCommand>(json,
                     new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
-                // Every failure below throws into the catch. The file is kept and tried again
-                // after the 10 second wait.
+                // Every failure below throws into the catch. A file that cannot be read or resolved
+                // is set aside; after any other failure it is kept and tried again after the 10
+                // second wait.
                 if (data == null)
-                    throw new Exception($"Failed to deserialize GameEventToCloud " + filePath);
+                    throw new InvalidDataException($"Failed to deserialize GameEventToCloud " + filePath);
 
                 var user = await userRepository.GetUserAsync(data.User);
                 if (user == null)
-                    throw new Exception($"Failed to get user {data.User}");
+                    throw new InvalidDataException($"Failed to get user {data.User}");
 
                 var account = await accountRepository.GetAccountAsync(user.AccountId);
                 if (account == null)
-                    throw new Exception($"Failed to get account {user.AccountId}");
+                    throw new InvalidDataException($"Failed to get account {user.AccountId}");
 
                 // The record is posted with the token of the account's main user, not the token of
                 // the user named in the record.
                 var mainUser = userRepository.GetMainUser(account.UID);
                 if (mainUser == null)
-                    throw new Exception($"Failed to get main user for account " + account.Name);
+                    throw new InvalidDataException($"Failed to get main user for account " + account.Name);
 
 
                 await apiService.PostCompleted(mainUser.Token, data);
@@ -93,6 +95,12 @@ public class CompletedQService(
                 // The file is deleted only after the post returns. If the process stops between
                 // the post and the delete, the same record is sent again.
                 File.Delete(filePath);
+            }
+            catch (Exception ex) when (ex is JsonException or InvalidDataException)
+            {
+                // It never will be read or resolved: renamed out of the queue, it is kept but not retried.
+                _logger.LogError(ex, "Setting aside completed file {File}", filePath);
+                File.Move(filePath!, filePath + ".failed");
             }
             catch (Exception ex)
             {

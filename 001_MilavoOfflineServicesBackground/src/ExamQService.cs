@@ -43,14 +43,15 @@ public class ExamQService(
                 continue;
             }
 
+            string? filePath = null;
             try
             {
                 // Delay before processing the next message
                 await Task.Delay(TimeSpan.FromSeconds(1), stoppingToken);
 
-                // One file per pass, picked newest first by creation time. A file that keeps
+                // One file per pass, picked newest first by creation time. A file whose post keeps
                 // failing holds back older files until a newer file appears.
-                var filePath = Directory.GetFiles(path, "*.json", SearchOption.TopDirectoryOnly)
+                filePath = Directory.GetFiles(path, "*.json", SearchOption.TopDirectoryOnly)
                         .OrderByDescending(f => new FileInfo(f).CreationTime)
                         .FirstOrDefault();
 
@@ -66,29 +67,36 @@ public class ExamQService(
                 var data = JsonSerializer.Deserialize<UserExamFromLocalApp>(json,
                     new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
-                // Any throw below keeps the file in the queue and retries it after 10 seconds.
+                // A file that cannot be read or resolved is set aside; any other throw below keeps
+                // the file in the queue and retries it after 10 seconds.
                 if (data == null)
-                    throw new Exception($"Failed to deserialize GameEventToCloud " + filePath);
+                    throw new InvalidDataException($"Failed to deserialize GameEventToCloud " + filePath);
 
                 var user = await userRepository.GetUserAsync(data.UserUid);
                 if (user == null)
-                    throw new Exception($"Failed to get user {data.UserUid}");
+                    throw new InvalidDataException($"Failed to get user {data.UserUid}");
 
                 var account = await accountRepository.GetAccountAsync(user.AccountId);
                 if (account == null)
-                    throw new Exception($"Failed to get account {user.AccountId}");
+                    throw new InvalidDataException($"Failed to get account {user.AccountId}");
 
                 // The result is posted with the token of the account's main user, not the token of
                 // the exam's own user.
                 var mainUser = userRepository.GetMainUser(account.UID);
                 if (mainUser == null)
-                    throw new Exception($"Failed to get main user for account " + account.Name);
+                    throw new InvalidDataException($"Failed to get main user for account " + account.Name);
 
                 await apiService.PostUserExams(mainUser.Token, data);
 
                 // The file is deleted only after a successful post, so a stop between the two
                 // sends the result again.
                 File.Delete(filePath);
+            }
+            catch (Exception ex) when (ex is JsonException or InvalidDataException)
+            {
+                // It never will be read or resolved: renamed out of the queue, it is kept but not retried.
+                _logger.LogError(ex, "Setting aside exam file {File}", filePath);
+                File.Move(filePath!, filePath + ".failed");
             }
             catch (Exception ex)
             {

@@ -42,11 +42,12 @@ public class GameQService(
                 continue;
             }
 
+            string? filePath = null;
             try
             {
                 await Task.Delay(TimeSpan.FromSeconds(1), stoppingToken);
 
-                var filePath = Directory.GetFiles(path, "*.json", SearchOption.TopDirectoryOnly)
+                filePath = Directory.GetFiles(path, "*.json", SearchOption.TopDirectoryOnly)
                         .OrderByDescending(f => new FileInfo(f).CreationTime)
                         .FirstOrDefault();
 
@@ -62,23 +63,29 @@ public class GameQService(
                     new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
                 if (data == null)
-                    throw new Exception($"Failed to deserialize GameEventToCloud " + filePath);
+                    throw new InvalidDataException($"Failed to deserialize GameEventToCloud " + filePath);
 
                 var user = await userRepository.GetUserAsync(data.UserUid);
                 if (user == null)
-                    throw new Exception($"Failed to get user {data.UserUid}");
+                    throw new InvalidDataException($"Failed to get user {data.UserUid}");
 
                 var account = await accountRepository.GetAccountAsync(user.AccountId);
                 if (account == null)
-                    throw new Exception($"Failed to get account {user.AccountId}");
+                    throw new InvalidDataException($"Failed to get account {user.AccountId}");
 
                 var mainUser = userRepository.GetMainUser(account.UID);
                 if (mainUser == null)
-                    throw new Exception($"Failed to get main user for account " + account.Name);
+                    throw new InvalidDataException($"Failed to get main user for account " + account.Name);
 
                 await apiService.PostUserGames(mainUser.Token, data);
 
                 File.Delete(filePath);
+            }
+            catch (Exception ex) when (ex is JsonException or InvalidDataException)
+            {
+                // It never will be read or resolved: renamed out of the queue, it is kept but not retried.
+                _logger.LogError(ex, "Setting aside game file {File}", filePath);
+                File.Move(filePath!, filePath + ".failed");
             }
             catch (Exception ex)
             {

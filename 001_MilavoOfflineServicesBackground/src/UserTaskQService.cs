@@ -42,6 +42,7 @@ namespace Milavo.Offline.Services.Background
 					await Task.Delay(TimeSpan.FromSeconds(5), stoppingToken);
 					continue;
 				}
+				string? filePath = null;
 				try
 				{
 					// Sleep a little before processing to allow file system activity to finish
@@ -49,7 +50,7 @@ namespace Milavo.Offline.Services.Background
 
 					// Takes the newest file first (by creation time), so older files wait until
 					// newer ones are gone.
-					string? filePath = Directory.GetFiles(path, "*.json", SearchOption.TopDirectoryOnly).OrderByDescending(f => new FileInfo(f).CreationTime).FirstOrDefault();
+					filePath = Directory.GetFiles(path, "*.json", SearchOption.TopDirectoryOnly).OrderByDescending(f => new FileInfo(f).CreationTime).FirstOrDefault();
 
 					if (filePath == null)
 						continue;
@@ -62,19 +63,19 @@ namespace Milavo.Offline.Services.Background
 
 					// Usage posted event
 					string json = await File.ReadAllTextAsync(filePath, stoppingToken);
-					// A file that fails to parse or resolve is never deleted. It stays newest, so
-					// it is retried every 10 seconds and blocks older files behind it.
+					// A file that fails to parse or resolve is set aside below, so it does not
+					// block the older files behind it.
 					var data = JsonSerializer.Deserialize<UserTaskFromLocalApp>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
-						?? throw new Exception($"Failed to deserialize UserTaskFromLocalApp: {filePath}");
+						?? throw new InvalidDataException($"Failed to deserialize UserTaskFromLocalApp: {filePath}");
 
 					User? child = await userRepository.GetUserAsync(data.UserUid)
-						?? throw new Exception($"Failed to get user {data.UserUid}");
+						?? throw new InvalidDataException($"Failed to get user {data.UserUid}");
 					Account? account = await accountRepository.GetAccountAsync(child.AccountId)
-						?? throw new Exception($"Failed to get account {child.AccountId}");
+						?? throw new InvalidDataException($"Failed to get account {child.AccountId}");
 					// The upload uses the token of the account's Parent user, not the token of the
 					// submitting user.
 					User? mainUser = account.Users.FirstOrDefault(u => u.Type == UserType.Parent)
-						?? throw new Exception("Failed to get main user for account " + account.Name);
+						?? throw new InvalidDataException("Failed to get main user for account " + account.Name);
 
 					// The file is deleted only after the post succeeds. If the post succeeds but
 					// the delete fails, the same file is uploaded again on the next pass.
@@ -82,6 +83,12 @@ namespace Milavo.Offline.Services.Background
 
 					// Delete file after successful processing
 					File.Delete(filePath);
+				}
+				catch (Exception ex) when (ex is JsonException or InvalidDataException)
+				{
+					// It never will be read or resolved: renamed out of the queue, it is kept but not retried.
+					_logger.LogError(ex, "Setting aside user-task file {File}", filePath);
+					File.Move(filePath!, filePath + ".failed");
 				}
 				catch (Exception ex)
 				{
