@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -66,6 +67,34 @@ public class CloudClientTests : IDisposable
     public async Task StaleToken_WithNoUserHoldingIt_Fails()
     {
         await Assert.ThrowsAsync<Exception>(() => _api.GetAccountAsync("unknown-token"));
+    }
+
+    [Fact]
+    public async Task TokenStillRefusedAfterItsRefresh_FailsWithoutRefreshingAgain()
+    {
+        var cloud = new RefusingCloud();
+        var api = new APIService(new HttpClient(cloud) { BaseAddress = new Uri(SystemFixture.CloudApi) }, NullLogger<APIService>.Instance, new UserRepository(_db));
+        _db.Add(new User { UID = Guid.NewGuid(), Token = "stale", RefreshToken = "refresh", Account = new Account { UID = Guid.NewGuid() } });
+        await _db.SaveChangesAsync();
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => api.GetSyncVideoAsync("stale", Guid.NewGuid()));
+        Assert.Equal(3, cloud.Requests);
+    }
+
+    /// <summary>
+    /// A cloud that refuses every token, even one it has just handed out on a refresh.
+    /// </summary>
+    class RefusingCloud : HttpMessageHandler
+    {
+        public int Requests;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            if (++Requests > 10) throw new InvalidOperationException("refreshed without end");
+            return Task.FromResult(request.RequestUri!.AbsolutePath.EndsWith("auth/refresh-token")
+                ? new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = JsonContent.Create(new { accessToken = $"access{Requests}", refreshToken = $"refresh{Requests}" }) }
+                : new HttpResponseMessage(System.Net.HttpStatusCode.Unauthorized));
+        }
     }
 
     [Fact]

@@ -117,7 +117,7 @@ namespace Milavo.Offline.Services.CloudClient
         /// renew the session once through RefreshTokenAsync, then call itself again with the new
         /// access token.
         /// </summary>
-        public async Task<List<SyncVideoResponse>> GetSyncVideoAsync(string token, Guid videoUID)
+        public async Task<List<SyncVideoResponse>> GetSyncVideoAsync(string token, Guid videoUID, bool retried = false)
         {
             _logger.LogInformation("Getting Video sync from API.");
             try
@@ -139,7 +139,7 @@ namespace Milavo.Offline.Services.CloudClient
                 var response = await _httpClient.GetAsync($"local-app/syncs/video/{videoUID}")
                                                 .ConfigureAwait(false);
 
-                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && !retried)
                 {
                     // The user is looked up by the token that was just rejected, so the stored
                     // token must still equal the one passed in here.
@@ -158,14 +158,13 @@ namespace Milavo.Offline.Services.CloudClient
                     {
                         user.Token = responseRefresh.AccessToken;
                         user.RefreshToken = responseRefresh.RefreshToken;
-                        // The new pair is saved before the retry. If the retry also gets a 401,
-                        // its own lookup by the new access token can only find the user after this
-                        // save.
+                        // The new pair is saved before the retry. The retry does not refresh
+                        // again: a second 401 fails at its status check.
                         await _userRepo.SaveChangesAsync();
 
                         // The retry passes the new access token, so the header is reset to it
                         // before the second request.
-                        return await GetSyncVideoAsync(responseRefresh.AccessToken, videoUID);
+                        return await GetSyncVideoAsync(responseRefresh.AccessToken, videoUID, true);
                     }
 
                     throw new Exception("Unable to get refresh token");
@@ -230,7 +229,7 @@ namespace Milavo.Offline.Services.CloudClient
         /// Issues a DELETE on the syncs of one unit. It has no result, so success is only the
         /// absence of an exception.
         /// </summary>
-        public async Task DeleteSyncs(string token, int unit)
+        public async Task DeleteSyncs(string token, int unit, bool retried = false)
         {
             _logger.LogInformation("Getting Syncs from API.");
             try
@@ -248,7 +247,7 @@ namespace Milavo.Offline.Services.CloudClient
                 var response = await _httpClient.DeleteAsync($"local-app/syncs?unit={unit}")
                                                 .ConfigureAwait(false);
 
-                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && !retried)
                 {
                     var user = await _userRepo.GetUserByTokenAsync(token);
 
@@ -267,7 +266,7 @@ namespace Milavo.Offline.Services.CloudClient
 
                         // The return skips the status check below, which still refers to the
                         // rejected first response.
-                        await DeleteSyncs(responseRefresh.AccessToken, unit);
+                        await DeleteSyncs(responseRefresh.AccessToken, unit, true);
                         return;
                     }
 
@@ -292,7 +291,7 @@ namespace Milavo.Offline.Services.CloudClient
         /// Uploads a single game event. It is wrapped in a one-element list because the endpoint
         /// takes a JSON array.
         /// </summary>
-        public async Task PostUserGames(string token, Common.GameEventToCloud data)
+        public async Task PostUserGames(string token, Common.GameEventToCloud data, bool retried = false)
         {
             _logger.LogInformation("Posting User Games to API.");
             try
@@ -315,7 +314,7 @@ namespace Milavo.Offline.Services.CloudClient
                 var responseContent = await response.Content.ReadAsStringAsync()
                                                             .ConfigureAwait(false);
 
-                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && !retried)
                 {
                     var user = await _userRepo.GetUserByTokenAsync(token);
 
@@ -332,7 +331,7 @@ namespace Milavo.Offline.Services.CloudClient
                         user.RefreshToken = responseRefresh.RefreshToken;
                         await _userRepo.SaveChangesAsync();
 
-                        await PostUserGames(responseRefresh.AccessToken, data);
+                        await PostUserGames(responseRefresh.AccessToken, data, true);
                         return;
                     }
 
@@ -356,7 +355,7 @@ namespace Milavo.Offline.Services.CloudClient
         /// <summary>
         /// Same flow as PostUserGames, for one exam result sent as a one-element array.
         /// </summary>
-        public async Task PostUserExams(string token, Shared.Communication.DTO.Exams.UserExamFromLocalApp data)
+        public async Task PostUserExams(string token, Shared.Communication.DTO.Exams.UserExamFromLocalApp data, bool retried = false)
         {
             _logger.LogInformation("Posting User Exams to API.");
             try
@@ -377,7 +376,7 @@ namespace Milavo.Offline.Services.CloudClient
                 var responseContent = await response.Content.ReadAsStringAsync()
                                                             .ConfigureAwait(false);
 
-                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && !retried)
                 {
                     var user = await _userRepo.GetUserByTokenAsync(token);
 
@@ -394,7 +393,7 @@ namespace Milavo.Offline.Services.CloudClient
                         user.RefreshToken = responseRefresh.RefreshToken;
                         await _userRepo.SaveChangesAsync();
 
-                        await PostUserExams(responseRefresh.AccessToken, data);
+                        await PostUserExams(responseRefresh.AccessToken, data, true);
                         return;
                     }
 
@@ -417,7 +416,7 @@ namespace Milavo.Offline.Services.CloudClient
         /// <summary>
         /// Has no body. Unit and user go in the path and the flag goes in the query.
         /// </summary>
-        public async Task PostCompleted(string token, Shared.Communication.DTO.Exams.CompletedCommand data)
+        public async Task PostCompleted(string token, Shared.Communication.DTO.Exams.CompletedCommand data, bool retried = false)
         {
             _logger.LogInformation("Posting Completed to API.");
             try
@@ -440,7 +439,7 @@ namespace Milavo.Offline.Services.CloudClient
                 var responseContent = await response.Content.ReadAsStringAsync()
                                                             .ConfigureAwait(false);
 
-                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && !retried)
                 {
                     var user = await _userRepo.GetUserByTokenAsync(token);
 
@@ -457,7 +456,7 @@ namespace Milavo.Offline.Services.CloudClient
                         user.RefreshToken = responseRefresh.RefreshToken;
                         await _userRepo.SaveChangesAsync();
 
-                        await PostCompleted(responseRefresh.AccessToken, data);
+                        await PostCompleted(responseRefresh.AccessToken, data, true);
                         return;
                     }
 
@@ -482,7 +481,7 @@ namespace Milavo.Offline.Services.CloudClient
         /// Returns usage for one course. A courseID of 0 or a negative value is still sent as is,
         /// for example local-app/usage/0.
         /// </summary>
-        public async Task<UsagesResponse> GetUsages(string token, int courseID)
+        public async Task<UsagesResponse> GetUsages(string token, int courseID, bool retried = false)
         {
             // Debug.WriteLine only runs in builds that define DEBUG. It prints the last 10
             // characters of the token; for a 25-character token that is characters 15 to 24. A
@@ -504,7 +503,7 @@ namespace Milavo.Offline.Services.CloudClient
                 var response = await _httpClient.GetAsync($"local-app/usage/{courseID}")
                                                 .ConfigureAwait(false);
 
-                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && !retried)
                 {
                     var user = await _userRepo.GetUserByTokenAsync(token);
 
@@ -521,7 +520,7 @@ namespace Milavo.Offline.Services.CloudClient
                         user.RefreshToken = responseRefresh.RefreshToken;
                         await _userRepo.SaveChangesAsync();
 
-                        return await GetUsages(responseRefresh.AccessToken, courseID);
+                        return await GetUsages(responseRefresh.AccessToken, courseID, true);
                     }
 
                     throw new Exception("Unable to get refresh token");
@@ -549,7 +548,7 @@ namespace Milavo.Offline.Services.CloudClient
         /// <summary>
         /// Posts one user task, wrapped in a one-element list like the other uploads.
         /// </summary>
-        public async Task PostUserTask(string token, UserTaskFromLocalApp data)
+        public async Task PostUserTask(string token, UserTaskFromLocalApp data, bool retried = false)
         {
             _logger.LogInformation("Posting User Task to API.");
             try
@@ -570,7 +569,7 @@ namespace Milavo.Offline.Services.CloudClient
                 var responseContent = await response.Content.ReadAsStringAsync()
                                                             .ConfigureAwait(false);
 
-                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && !retried)
                 {
                     var user = await _userRepo.GetUserByTokenAsync(token);
 
@@ -589,7 +588,7 @@ namespace Milavo.Offline.Services.CloudClient
                         user.RefreshToken = refreshed.RefreshToken;
                         await _userRepo.SaveChangesAsync();
 
-                        await PostUserTask(refreshed.AccessToken, data);
+                        await PostUserTask(refreshed.AccessToken, data, true);
                         return;
                     }
 
@@ -614,7 +613,7 @@ namespace Milavo.Offline.Services.CloudClient
         /// Uses POST on the same syncs?unit= address that DeleteSyncs uses with DELETE. The HTTP
         /// method is what separates the two operations.
         /// </summary>
-        public async Task PostSyncs(string token, int unit)
+        public async Task PostSyncs(string token, int unit, bool retried = false)
         {
             _logger.LogInformation("Getting Syncs from API.");
             try
@@ -632,7 +631,7 @@ namespace Milavo.Offline.Services.CloudClient
                 var response = await _httpClient.PostAsync($"local-app/syncs?unit={unit}", null)
                                                 .ConfigureAwait(false);
 
-                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && !retried)
                 {
                     var user = await _userRepo.GetUserByTokenAsync(token);
 
@@ -649,7 +648,7 @@ namespace Milavo.Offline.Services.CloudClient
                         user.RefreshToken = responseRefresh.RefreshToken;
                         await _userRepo.SaveChangesAsync();
 
-                        await PostSyncs(responseRefresh.AccessToken, unit);
+                        await PostSyncs(responseRefresh.AccessToken, unit, true);
                         return;
                     }
 
@@ -673,7 +672,7 @@ namespace Milavo.Offline.Services.CloudClient
         /// <summary>
         /// The token is optional. When it is null the lookup after a 401 runs with a null token.
         /// </summary>
-        public async Task<AccountResponse?> GetAccountAsync(string? token = null)
+        public async Task<AccountResponse?> GetAccountAsync(string? token = null, bool retried = false)
         {
             _logger.LogInformation("Getting account from API.");
             System.Diagnostics.Debug.WriteLine($"GetAccountAsync - Token: {(string.IsNullOrEmpty(token) ? "null" : token.Length >= 10 ? token.Substring(token.Length - 10) : token)}");
@@ -692,7 +691,7 @@ namespace Milavo.Offline.Services.CloudClient
                 var response = await _httpClient.GetAsync("local-app/identity")
 												.ConfigureAwait(false);
 
-                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && !retried)
                 {
                     var user = await _userRepo.GetUserByTokenAsync(token);
 
@@ -709,7 +708,7 @@ namespace Milavo.Offline.Services.CloudClient
                         user.RefreshToken = responseRefresh.RefreshToken;
                         await _userRepo.SaveChangesAsync();
 
-                        return await GetAccountAsync(responseRefresh.AccessToken);
+                        return await GetAccountAsync(responseRefresh.AccessToken, true);
                     }
 
                     throw new Exception("Unable to get refresh token");
@@ -747,7 +746,7 @@ namespace Milavo.Offline.Services.CloudClient
         /// The ids are joined with commas without escaping, which is fine for integers: [3, 7]
         /// becomes ids=3,7. An empty array sends ids= with no values.
         /// </summary>
-        public async Task<List<CourseDatesResponse>?> GetCourseDatesAsync(string token, int[] ids)
+        public async Task<List<CourseDatesResponse>?> GetCourseDatesAsync(string token, int[] ids, bool retried = false)
         {
             _logger.LogInformation("Getting course dates from API.");
             System.Diagnostics.Debug.WriteLine($"GetCourseDatesAsync - Token: {(string.IsNullOrEmpty(token) ? "null" : token.Length >= 10 ? token.Substring(token.Length - 10) : token)}");
@@ -768,7 +767,7 @@ namespace Milavo.Offline.Services.CloudClient
                 var response = await _httpClient.GetAsync($"local-app/courses/dates?ids={string.Join(",", ids)}")
                                                 .ConfigureAwait(false);
 
-                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && !retried)
                 {
                     var user = await _userRepo.GetUserByTokenAsync(token);
 
@@ -785,7 +784,7 @@ namespace Milavo.Offline.Services.CloudClient
                         user.RefreshToken = responseRefresh.RefreshToken;
                         await _userRepo.SaveChangesAsync();
 
-                        return await GetCourseDatesAsync(responseRefresh.AccessToken, ids);
+                        return await GetCourseDatesAsync(responseRefresh.AccessToken, ids, true);
                     }
 
                     throw new Exception("Unable to get refresh token");
@@ -813,7 +812,7 @@ namespace Milavo.Offline.Services.CloudClient
         /// <summary>
         /// Fetches the pending syncs for the user that the header identifies. No filter is sent.
         /// </summary>
-        public async Task<SyncResponse?> GetSyncsAsync(string token)
+        public async Task<SyncResponse?> GetSyncsAsync(string token, bool retried = false)
         {
             _logger.LogInformation("Getting Syncs from API.");
             System.Diagnostics.Debug.WriteLine($"GetSyncsAsync - Token: {(string.IsNullOrEmpty(token) ? "null" : token.Length >= 10 ? token.Substring(token.Length - 10) : token)}");
@@ -832,7 +831,7 @@ namespace Milavo.Offline.Services.CloudClient
                 var response = await _httpClient.GetAsync("local-app/syncs")
                                                 .ConfigureAwait(false);
 
-                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && !retried)
                 {
                     var user = await _userRepo.GetUserByTokenAsync(token);
 
@@ -849,7 +848,7 @@ namespace Milavo.Offline.Services.CloudClient
                         user.RefreshToken = responseRefresh.RefreshToken;
                         await _userRepo.SaveChangesAsync();
 
-                        return await GetSyncsAsync(responseRefresh.AccessToken);
+                        return await GetSyncsAsync(responseRefresh.AccessToken, true);
                     }
 
                     throw new Exception("Unable to get refresh token");
@@ -877,7 +876,7 @@ namespace Milavo.Offline.Services.CloudClient
         /// <summary>
         /// Calls the courses2 endpoint with the same comma-joined id format as GetCourseDatesAsync.
         /// </summary>
-        public async Task<List<CoursesResponse>?> GetCoursesAsync(string token, int[] ids)
+        public async Task<List<CoursesResponse>?> GetCoursesAsync(string token, int[] ids, bool retried = false)
         {
 			_logger.LogInformation("Getting courses from API.");
             System.Diagnostics.Debug.WriteLine($"GetCoursesAsync - Token: {(string.IsNullOrEmpty(token) ? "null" : token.Length >= 10 ? token.Substring(token.Length - 10) : token)}");
@@ -896,7 +895,7 @@ namespace Milavo.Offline.Services.CloudClient
 				var response = await _httpClient.GetAsync($"local-app/courses2?ids={string.Join(",", ids)}")
                                                 .ConfigureAwait(false);
 
-                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && !retried)
                 {
                     var user = await _userRepo.GetUserByTokenAsync(token);
 
@@ -913,7 +912,7 @@ namespace Milavo.Offline.Services.CloudClient
                         user.RefreshToken = responseRefresh.RefreshToken;
                         await _userRepo.SaveChangesAsync();
 
-                        return await GetCoursesAsync(responseRefresh.AccessToken, ids);
+                        return await GetCoursesAsync(responseRefresh.AccessToken, ids, true);
                     }
 
                     throw new Exception("Unable to get refresh token");

@@ -10,18 +10,18 @@ namespace Milavo.Offline.Services.CloudClient
     {
         Task<LoginResponse> LoginAsync(string username, string password);
         Task<LoginResponse?> RefreshTokenAsync(string refreshToken);
-        Task<AccountResponse?> GetAccountAsync(string? token = null);
-        Task<List<CourseDatesResponse>?> GetCourseDatesAsync(string token, int[] ids);
-        Task<List<CoursesResponse>?> GetCoursesAsync(string token, int[] ids);
-        Task<UsagesResponse> GetUsages(string token, int courseID);
-        Task<SyncResponse?> GetSyncsAsync(string token);
-        Task PostSyncs(string token, int unit);
-        Task DeleteSyncs(string token, int unit);
-        Task<List<SyncVideoResponse>> GetSyncVideoAsync(string token, Guid videoUID);
+        Task<AccountResponse?> GetAccountAsync(string? token = null, bool retried = false);
+        Task<List<CourseDatesResponse>?> GetCourseDatesAsync(string token, int[] ids, bool retried = false);
+        Task<List<CoursesResponse>?> GetCoursesAsync(string token, int[] ids, bool retried = false);
+        Task<UsagesResponse> GetUsages(string token, int courseID, bool retried = false);
+        Task<SyncResponse?> GetSyncsAsync(string token, bool retried = false);
+        Task PostSyncs(string token, int unit, bool retried = false);
+        Task DeleteSyncs(string token, int unit, bool retried = false);
+        Task<List<SyncVideoResponse>> GetSyncVideoAsync(string token, Guid videoUID, bool retried = false);
         Task<VideoURL> GetVideoAsync(Guid uid);
-        Task PostUserGames(string token, Common.GameEventToCloud data);
-        Task PostUserExams(string token, Shared.Communication.DTO.Exams.UserExamFromLocalApp data);
-        Task PostCompleted(string token, Shared.Communication.DTO.Exams.CompletedCommand data);
-        Task PostUserTask(string token, UserTaskFromLocalApp data);
+        Task PostUserGames(string token, Common.GameEventToCloud data, bool retried = false);
+        Task PostUserExams(string token, Shared.Communication.DTO.Exams.UserExamFromLocalApp data, bool retried = false);
+        Task PostCompleted(string token, Shared.Communication.DTO.Exams.CompletedCommand data, bool retried = false);
+        Task PostUserTask(string token, UserTaskFromLocalApp data, bool retried = false);
     }
 }
