@@ -1,3 +1,4 @@
+using System.Reflection;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.EntityFrameworkCore;
 using Milavo.Offline.Services.Common.Entities;
@@ -103,6 +104,13 @@ public class HubTests(SystemFixture fixture) : SystemTest(fixture)
 
         await restart;
         Assert.Equal(AccountA, (await LoginAsync()).Uid);
+
+        // Stopped on purpose, it stays stopped until the next call starts it again.
+        await Hub.StopConnectionAsync();
+        await Task.Delay(TimeSpan.FromSeconds(3));
+        var connection = (HubConnection)typeof(Client).GetField("_connection", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Hub)!;
+        Assert.Equal(HubConnectionState.Disconnected, connection.State);
+        Assert.Equal(AccountA, (await Hub.GetAccountAsync())!.Uid);
     }
 
     [Fact]
@@ -129,7 +137,7 @@ public class HubTests(SystemFixture fixture) : SystemTest(fixture)
         Assert.True(Directory.GetFiles(Queue("tasks")).Any(f => File.ReadAllText(f).Contains(name)) || await PostedTaskAsync(name));
         using (var db = Db())
             Assert.Equal(UserTaskStatuses.Submited, db.UserTasks.Single(t => t.Filename == name).StatusID);
-        Assert.True(await SystemFixture.EventuallyAsync(() => Client.UserTasks.Any(t => t.Filename == name), 10));
+        Assert.True(await SystemFixture.EventuallyAsync(() => IClient.UserTasks.Any(t => t.Filename == name), 10));
 
         Assert.True(await SystemFixture.EventuallyAsync(() => PostedTaskAsync(name)));
         Assert.True(await SystemFixture.EventuallyAsync(() => !Directory.GetFiles(Queue("tasks")).Any(f => File.ReadAllText(f).Contains(name))));
@@ -154,8 +162,8 @@ public class HubTests(SystemFixture fixture) : SystemTest(fixture)
         await Hub.ExamEnded(exam);
 
         Assert.True(await SystemFixture.EventuallyAsync(() =>
-            Client.TakenExams.Any(t => t.ExamID == 501 && t.UserUID == Noa && t.FinalScore == 8 && t.TotalDuration == 21), 10));
-        Assert.True(await SystemFixture.EventuallyAsync(() => Client.CompletedUnits.Any(c => c.UnitID == 112 && c.UserUID == Noa), 10));
+            IClient.TakenExams.Any(t => t.ExamID == 501 && t.UserUID == Noa && t.FinalScore == 8 && t.TotalDuration == 21), 10));
+        Assert.True(await SystemFixture.EventuallyAsync(() => IClient.CompletedUnits.Any(c => c.UnitID == 112 && c.UserUID == Noa), 10));
         Assert.True(await SystemFixture.EventuallyAsync(async () =>
         {
             var (api, token) = await CloudAsync();

@@ -35,16 +35,18 @@ public class Client : IClient
 	}
 
 	private HubConnection _connection = null!;
+	private bool _stopped;
 
 	private async Task TryStartAsync()
 	{
 		// Start is tried up to five times, waiting 300, 600, 1200 and 2400 ms between tries; the
 		// cap of 5000 ms is only reached if maxAttempts grows. The last failure is logged and
-		// rethrown.
+		// rethrown. StopConnectionAsync ends the tries.
 		const int maxAttempts = 5;
 		int delay = 300; // ms
 		for (int attempt = 1; attempt <= maxAttempts; attempt++)
 		{
+			if (_stopped) return;
 			try
 			{
 				await _connection.StartAsync();
@@ -76,6 +78,7 @@ public class Client : IClient
 			_connection = null!;
 		}
 
+		_stopped = false;
 		// The port is derived from the tenant, e.g. tenant 4 gives 7064 + 4 = 7068.
 		_connection = new HubConnectionBuilder()
 			.WithUrl($"http://127.0.0.1:{TenantTools.TenantPort}/authhub", options =>
@@ -190,8 +193,8 @@ public class Client : IClient
 				UserTasks.Remove(existing);
 		});
 
-		// On close the client waits one second and retries the start; if all five attempts fail
-		// the exception escapes this handler.
+		// On a close that StopConnectionAsync did not ask for, the client waits one second and
+		// retries the start; if all five attempts fail the exception escapes this handler.
 		_connection.Closed += async error =>
 		{
 			_logger.LogError(error, "Connection closed. Reconnecting...");
@@ -213,6 +216,7 @@ public class Client : IClient
 	{
 		if (_connection is not null)
 		{
+			_stopped = true;
 			await _connection.StopAsync();
 			_logger.LogInformation("Connection stopped.");
 		}

@@ -17,11 +17,11 @@ public interface IClient
 
 	/// <summary>
 	/// These static members belong to the interface type itself, not to implementers, so they are
-	/// reached through IClient and not through an instance.
+	/// reached through IClient and not through an instance. They are the lists Client fills.
 	/// </summary>
-	public static ObservableCollection<TakenExamDTO> TakenExams { get; }
-	public static ObservableCollection<CompletedUnitDTO> CompletedUnits { get; }
-	public static ObservableCollection<UserTaskDTO> UserTasks { get; }
+	public static ObservableCollection<TakenExamDTO> TakenExams => Client.TakenExams;
+	public static ObservableCollection<CompletedUnitDTO> CompletedUnits => Client.CompletedUnits;
+	public static ObservableCollection<UserTaskDTO> UserTasks => Client.UserTasks;
 
 	Task StartConnectionAsync();
 	Task StopConnectionAsync();
