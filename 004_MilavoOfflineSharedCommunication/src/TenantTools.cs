@@ -59,10 +59,10 @@ public static class TenantTools
 			{
 				if (reg is not null)
 				{
-					// The registry value name is the install directory. Prefixing "0" makes an
-					// empty or missing value parse as 0; a non-numeric value throws and falls back
-					// to the default.
-					id = int.Parse("0" + reg.GetValue(dir)?.ToString());
+					// The registry value name is the install directory. An empty, missing or
+					// non-numeric value reads as 0 and falls back to the default; a negative one
+					// (QA) is kept.
+					int.TryParse(reg.GetValue(dir)?.ToString(), out id);
 				}
 			}
 			if (id == 0)
