@@ -66,8 +66,7 @@ public partial class CourseDTO : DTOBase
     {
         get
         {
-            // With no Hero, the lookup uses the default hero's file name, yet the fallback below
-            // returns an empty string.
+            // With no Hero, the lookup and the fallback below both use the default hero's file name.
             string fileName = Path.GetFileName(Hero ?? TenantTools.DefaultHero);
             string server = Path.Combine(AppContext.BaseDirectory, "Server");
 			if (Directory.Exists(@"D:\Projects\MilavoOffline\Services\Server\bin\Debug\net8.0-windows\win-x64"))
@@ -81,7 +80,7 @@ public partial class CourseDTO : DTOBase
             }
             // Rewrites the storage prefix to the delivery address; other addresses pass through
             // unchanged.
-            return (Hero ?? "").Replace("https://media-store.example/courses/", "https://media-cdn.example/");
+            return (Hero ?? TenantTools.DefaultHero).Replace("https://media-store.example/courses/", "https://media-cdn.example/");
         }
     }
 
@@ -101,7 +100,7 @@ public partial class CourseDTO : DTOBase
             {
                 return localPath;
             }
-            return (Background ?? "").Replace("https://media-store.example/courses/", "https://media-cdn.example/");
+            return (Background ?? TenantTools.DefaultHero).Replace("https://media-store.example/courses/", "https://media-cdn.example/");
         }
     }
 
