@@ -74,6 +74,13 @@ public class ClientAppTests(SystemFixture fixture) : SystemTest(fixture)
         Assert.Same(first, account.Courses[0]);
         Assert.Equal("Renamed", first.Name);
 
+        // A course adopted with its chapters left out takes them from a later push.
+        account.Courses.Single(c => c.Id == 150).Chapters = null;
+        var again = (await Hub.GetAccountAsync())!;
+        again.Courses.Add(new CourseDTO { Id = 150, Chapters = [new ChapterDTO { Id = 7 }] });
+        Repo.UpdateAccount(again);
+        Assert.Equal(7, Assert.Single(account.Courses.Single(c => c.Id == 150).Chapters).Id);
+
         Assert.True(await SystemFixture.EventuallyAsync(() => Repo.Online, 20));
         Assert.Equal((Colors.LightGreen, "מצב מקוון"), (Repo.OnlineColor, Repo.OnlineColorString));
         Fixture.StopCloud();
@@ -124,6 +131,12 @@ public class ClientAppTests(SystemFixture fixture) : SystemTest(fixture)
         // A locked unit only raises an alert, which never closes without a screen.
         _ = syllabus.UnitTappedCommand.ExecuteAsync(units[2]);
         Assert.Null(account.SelectedUnit);
+
+        // Another course chosen later brings its own background.
+        var raised = new List<string?>();
+        syllabus.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        account.SelectedCourse = account.Courses.Single(c => c.Id == 102);
+        Assert.Contains(nameof(syllabus.Background), raised);
     }
 
     [Fact]

@@ -176,9 +176,11 @@ namespace MauiClient.Repositories
             changed |= SetIfChanged(() => target.Name, v => target.Name = v, source.Name);
 
             // --- collections ----------------------------------------------------
+            target.Users ??= [];
             changed |= SyncList(target.Users, source.Users,
                                  u => u.Uid, UpdateUser);
 
+            target.Courses ??= [];
             changed |= SyncList(target.Courses, source.Courses,
                                  c => c.Id, UpdateCourse);
 
@@ -204,6 +206,7 @@ namespace MauiClient.Repositories
             changed |= SetIfChanged(() => target.Type, v => target.Type = v, source.Type);
 
             // nested collection for the user’s own courses (if any)
+            target.Courses ??= [];
             changed |= SyncList(target.Courses, source.Courses,
                                  c => c.Id, UpdateCourse);
             if (target.Courses is { })
@@ -234,6 +237,7 @@ namespace MauiClient.Repositories
             changed |= SetIfChanged(() => target.Tags, v => target.Tags = v, source.Tags);
 
             // nested chapters
+            target.Chapters ??= [];
             changed |= SyncList(target.Chapters, source.Chapters,
                                  ch => ch.Id, UpdateChapter);
             if (target.Chapters is { })
@@ -253,6 +257,7 @@ namespace MauiClient.Repositories
             changed |= SetIfChanged(() => target.CourseId, v => target.CourseId = v, source.CourseId);
 
             // nested units
+            target.Units ??= [];
             changed |= SyncList(target.Units, source.Units,
                                  u => u.Id, UpdateUnit);
             if (target.Units is { })
@@ -279,6 +284,7 @@ namespace MauiClient.Repositories
             changed |= SetIfChanged(() => target.ChapterId, v => target.ChapterId = v, source.ChapterId);
 
             // nested attachments
+            target.Attachments ??= [];
             changed |= SyncList(target.Attachments, source.Attachments,
                                  a => a.Id, UpdateAttachment);
 

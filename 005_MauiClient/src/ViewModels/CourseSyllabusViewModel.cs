@@ -28,6 +28,7 @@ public partial class CourseSyllabusViewModel : ViewModelBase<CourseSyllabusViewM
             OnPropertyChanged(nameof(CourseDescription));
             OnPropertyChanged(nameof(Chapters));
             OnPropertyChanged(nameof(CourseGender));
+            OnPropertyChanged(nameof(Background));
 
             RefreshCompletionAndLocks();
         };
@@ -41,6 +42,8 @@ public partial class CourseSyllabusViewModel : ViewModelBase<CourseSyllabusViewM
                 OnPropertyChanged(nameof(CourseDescription));
                 OnPropertyChanged(nameof(Chapters));
                 OnPropertyChanged(nameof(CourseGender));
+                OnPropertyChanged(nameof(Background));
+            OnPropertyChanged(nameof(Background));
 
                 RefreshCompletionAndLocks();
             };
