@@ -1,8 +1,12 @@
 using System.Globalization;
 using System.Reflection;
+using CommunityToolkit.Mvvm.Input;
+using MauiClient.Repositories;
 using MauiClient.ViewModels;
 using MauiClient.Views;
 using MauiDispatcher;
+using Microsoft.Extensions.Logging.Abstractions;
+using Milavo.Offline.Shared.Communication;
 using Milavo.Offline.Shared.Communication.DTO;
 
 namespace Milavo.Tests;
@@ -105,4 +109,28 @@ public class MauiClientTests
         Assert.Equal(33, exam.PercentCorrect);
         Assert.False(exam.Ended);
     }
+
+    [Fact]
+    public async Task CheckingTheLastQuestion_WithNoFeedback_EndsTheExam_AndAFailedReportReachesTheCaller()
+    {
+        var client = DispatchProxy.Create<IClient, Unreachable>();
+        var repo = new DataRepository(client, NullLogger<DataRepository>.Instance, DispatchProxy.Create<ITokenStorageService, Unreachable>())
+        {
+            Account = new AccountDTO { SelectedUser = new(), SelectedCourse = new(), SelectedUnit = new() { Exam = new ExamDTO { Settings = new(), Questions = [Question(1)] } } }
+        };
+        var viewModel = new ExamViewModel(NullLogger<ExamViewModel>.Instance, repo, client);
+        viewModel.InitializeExam();
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => ((IAsyncRelayCommand)viewModel.CheckQuestionCommand).ExecuteAsync(null));
+        Assert.True(viewModel.Exam.Ended);
+    }
+}
+
+/// <summary>
+/// A server that cannot be reached: every call that returns a Task fails.
+/// </summary>
+public class Unreachable : DispatchProxy
+{
+    protected override object? Invoke(MethodInfo? method, object?[]? args) =>
+        method!.ReturnType == typeof(Task) ? Task.FromException(new HttpRequestException("unreachable")) : null;
 }

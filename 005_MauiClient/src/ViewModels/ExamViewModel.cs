@@ -35,13 +35,13 @@ public partial class ExamViewModel : ViewModelBase<ExamViewModel>
 	internal UIExam _exam;
 
 	[RelayCommand]
-	void CheckQuestion()
+	async Task CheckQuestion()
 	{
 		Exam.CurrentQuestion.Check();
 		// With no feedback to show, the answer is checked and the exam moves on at once.
 		if(Exam.CurrentQuestion.Feedback == ExamAnswerFeedback.Never) 
 		{
-			NextQuestion();
+			await NextQuestion();
 		}
 	}
 
