@@ -7,7 +7,8 @@ using Milavo.Offline.Services.Common.Repositories;
 namespace Milavo.Tests;
 
 /// <summary>
-/// The repositories of 003 on a SQLite database made from the model, as the server uses them.
+/// The repositories of Milavo.Offline.Services.Common on a SQLite database made from the model, as
+/// the server uses them.
 /// </summary>
 public class CommonRepositoryTests : IDisposable
 {

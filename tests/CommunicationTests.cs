@@ -5,7 +5,7 @@ using Milavo.Offline.Shared.Communication.DTO;
 namespace Milavo.Tests;
 
 /// <summary>
-/// 004 on its own: the DTOs' computed members and the tenant defaults.
+/// Milavo.Offline.Shared.Communication on its own: the DTOs' computed members and the tenant defaults.
 /// </summary>
 public class CommunicationTests
 {
