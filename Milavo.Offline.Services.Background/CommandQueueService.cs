@@ -16,12 +16,12 @@ namespace Milavo.Offline.Services.Background;
 /// disposed at the end of that pass.
 /// </summary>
 public class CommandQueueService(
-    ILogger<AccountSyncService> logger,
+    ILogger<CommandQueueService> logger,
     IServiceScopeFactory scopeFactory,
     NotificationService notificationService)
     : BackgroundService
 {
-    private readonly ILogger<AccountSyncService> _logger =
+    private readonly ILogger<CommandQueueService> _logger =
         logger ?? throw new ArgumentNullException(nameof(logger));
 
     private readonly IServiceScopeFactory _scopeFactory =
@@ -32,7 +32,7 @@ public class CommandQueueService(
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        _logger.LogInformation("AccountSyncService is starting.");
+        _logger.LogInformation("CommandQueueService is starting.");
 
         while (!stoppingToken.IsCancellationRequested)
         {
@@ -62,6 +62,6 @@ public class CommandQueueService(
             }
         }
 
-        _logger.LogInformation("AccountSyncService is stopping.");
+        _logger.LogInformation("CommandQueueService is stopping.");
     }
 }

@@ -18,13 +18,13 @@ namespace Milavo.Offline.Services.Background
 	/// </summary>
 	public class UsageSyncService : BackgroundService
 	{
-		private readonly ILogger<AccountSyncService> _logger;
+		private readonly ILogger<UsageSyncService> _logger;
 
 		private readonly IServiceScopeFactory _scopeFactory;
 		private readonly NotificationService _notificationService;
 		private readonly IMapper _mapper;
 
-		public UsageSyncService(ILogger<AccountSyncService> logger, IServiceScopeFactory scopeFactory,
+		public UsageSyncService(ILogger<UsageSyncService> logger, IServiceScopeFactory scopeFactory,
 			NotificationService notification,
 			IMapper mapper
 			)

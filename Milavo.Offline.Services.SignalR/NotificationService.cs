@@ -68,12 +68,12 @@ namespace Milavo.Offline.Services.SignalR
             }
         }
 
-        public async Task UpdateUserTaskAsync(UserTask takenExam)
+        public async Task UpdateUserTaskAsync(UserTask userTask)
         {
             try
             {
-                var te = _mapper.Map<UserTaskDTO>(takenExam);
-                await _hubContext.Clients.All.SendAsync("UpdateUserTask", te);
+                var ut = _mapper.Map<UserTaskDTO>(userTask);
+                await _hubContext.Clients.All.SendAsync("UpdateUserTask", ut);
             }
             catch (Exception ex)
             {
@@ -81,12 +81,12 @@ namespace Milavo.Offline.Services.SignalR
             }
         }
 
-        public async Task RemoveUserTaskAsync(UserTask takenExam)
+        public async Task RemoveUserTaskAsync(UserTask userTask)
         {
             try
             {
-                var te = _mapper.Map<UserTaskDTO>(takenExam);
-                await _hubContext.Clients.All.SendAsync("RemoveUserTask", te);
+                var ut = _mapper.Map<UserTaskDTO>(userTask);
+                await _hubContext.Clients.All.SendAsync("RemoveUserTask", ut);
             }
             catch (Exception ex)
             {

@@ -12,7 +12,7 @@ namespace Milavo.Offline.Shared.Communication;
 public class Client : IClient
 {
 	private readonly ILogger<Client> _logger;
-	private readonly ITokenStorageService _token;
+	private readonly ITokenStorageService _tokenStorage;
 
 	public event Action<DateTime>? UpdateClient;
 	public event Action<AccountDTO>? UpdateAccount;
@@ -31,7 +31,7 @@ public class Client : IClient
 	public Client(ILogger<Client> logger, ITokenStorageService tokenStorageService)
 	{
 		_logger = logger ?? throw new ArgumentNullException(nameof(logger));
-		_token = tokenStorageService ?? throw new ArgumentNullException(nameof(tokenStorageService));
+		_tokenStorage = tokenStorageService ?? throw new ArgumentNullException(nameof(tokenStorageService));
 	}
 
 	private HubConnection _connection = null!;
@@ -233,7 +233,7 @@ public class Client : IClient
 	public async Task ExamEnded(UserExamFromLocalApp exam)
 	{
 		if (_connection is null || _connection.State != HubConnectionState.Connected) await StartConnectionAsync();
-		Guid? accountUID = await _token.GetTokenAsync();
+		Guid? accountUID = await _tokenStorage.GetTokenAsync();
 		// Without a readable stored token the call returns quietly and nothing is sent to the hub.
 		if (accountUID is null) return;
 		await _connection.InvokeAsync("ExamEnded", accountUID, exam);
@@ -242,7 +242,7 @@ public class Client : IClient
 	public async Task Completed(int courseId, int unit, Guid user, bool value)
 	{
 		if (_connection is null || _connection.State != HubConnectionState.Connected) await StartConnectionAsync();
-		Guid? accountUID = await _token.GetTokenAsync();
+		Guid? accountUID = await _tokenStorage.GetTokenAsync();
 		if (accountUID is null) return;
 		await _connection.InvokeAsync("Completed", courseId, accountUID, unit, user, value);
 	}
@@ -250,7 +250,7 @@ public class Client : IClient
 	public async Task SubmitTask(int courseId, int unit, Guid user, byte[] fileData, string filename, string? text)
 	{
 		if (_connection is null || _connection.State != HubConnectionState.Connected) await StartConnectionAsync();
-		Guid? accountUID = await _token.GetTokenAsync();
+		Guid? accountUID = await _tokenStorage.GetTokenAsync();
 		if (accountUID is null) return;
 		await _connection.InvokeAsync("SubmitTask", courseId, accountUID, unit, user, fileData, filename, text);
 	}
@@ -258,7 +258,7 @@ public class Client : IClient
 	public async Task SetUnitSync(int unitID, bool status)
 	{
 		if (_connection is null || _connection.State != HubConnectionState.Connected) await StartConnectionAsync();
-		Guid? accountUID = await _token.GetTokenAsync();
+		Guid? accountUID = await _tokenStorage.GetTokenAsync();
 		if (accountUID is null) return;
 		await _connection.InvokeAsync("SetUnitSync", accountUID, unitID, status);
 	}
@@ -266,7 +266,7 @@ public class Client : IClient
 	public async Task AccountLogoutAsync()
 	{
 		if (_connection is null || _connection.State != HubConnectionState.Connected) await StartConnectionAsync();
-		Guid? accountUID = await _token.GetTokenAsync();
+		Guid? accountUID = await _tokenStorage.GetTokenAsync();
 		if (accountUID is null) return;
 		await _connection.InvokeAsync("AccountLogout", accountUID);
 	}
@@ -274,7 +274,7 @@ public class Client : IClient
 	public async Task<AccountDTO?> GetAccountAsync()
 	{
 		if (_connection is null || _connection.State != HubConnectionState.Connected) await StartConnectionAsync();
-		Guid? accountUID = await _token.GetTokenAsync();
+		Guid? accountUID = await _tokenStorage.GetTokenAsync();
 		// A missing token yields null rather than an exception.
 		if (accountUID is null) return null;
 		return await _connection.InvokeAsync<AccountDTO?>("GetAccount", accountUID);
@@ -283,7 +283,7 @@ public class Client : IClient
 	public async Task DeleteAccountAsync()
 	{
 		if (_connection is null || _connection.State != HubConnectionState.Connected) await StartConnectionAsync();
-		Guid? accountUID = await _token.GetTokenAsync();
+		Guid? accountUID = await _tokenStorage.GetTokenAsync();
 		if (accountUID is null) return;
 		await _connection.InvokeAsync("DeleteAccount", accountUID);
 	}

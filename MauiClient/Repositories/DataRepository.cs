@@ -51,7 +51,7 @@ namespace MauiClient.Repositories
             _client.OnlineStatus += OnlineStatus;
         }
 
-        private void OnlineStatus(bool obj) => Online = obj;
+        private void OnlineStatus(bool online) => Online = online;
 
         public Color OnlineColor => Online? Colors.LightGreen : Colors.LightCoral;
         public string OnlineColorString => Online ? "מצב מקוון" : "מצב מנותק";

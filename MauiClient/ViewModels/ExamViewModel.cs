@@ -153,7 +153,7 @@ public partial class UIExam : ObservableObject
 				PassScore = BaseExam.Settings.PassingScore ?? 0,
 				CourseID = _repo.Account.SelectedCourse.Id,
 				ExamID = BaseExam.Id,
-				Answers = Questions.Select(q => new UserExamAsnwerFromLocalApp()
+				Answers = Questions.Select(q => new UserExamAnswerFromLocalApp()
 				{
 					ExamQID = q.BaseQuestion.Id,
 					CorrectTypeID = 0,

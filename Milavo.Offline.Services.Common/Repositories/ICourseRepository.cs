@@ -64,22 +64,22 @@ namespace Milavo.Offline.Services.Common.Repositories
 
 
         Task<Exam> GetExamAsync(int examID);
-        Task AddExamAsync(Exam game);
-        Task UpdateExamAsync(Exam game);
+        Task AddExamAsync(Exam exam);
+        Task UpdateExamAsync(Exam exam);
 
         /// <summary>
         /// Settings are looked up by the exam's id, not by an id of their own.
         /// </summary>
         Task<ExamSettings> GetExamSettingsAsync(int examID);
-        Task AddExamSettingsAsync(ExamSettings game);
-        Task UpdateExamSettingsAsync(ExamSettings game);
+        Task AddExamSettingsAsync(ExamSettings settings);
+        Task UpdateExamSettingsAsync(ExamSettings settings);
 
         Task<IEnumerable<ExamQuestion>> GetExamQuestionsAsync(int examID);
         /// <summary>
         /// A question is found by its exam id together with its own id.
         /// </summary>
         Task<ExamQuestion> GetExamQuestionAsync(int examID, int questionID);
-        Task AddExamQuestionAsync(ExamQuestion game);
-        Task UpdateExamQuestionAsync(ExamQuestion game);
+        Task AddExamQuestionAsync(ExamQuestion question);
+        Task UpdateExamQuestionAsync(ExamQuestion question);
     }
 }

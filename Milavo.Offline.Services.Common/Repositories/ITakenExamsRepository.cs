@@ -11,7 +11,7 @@ namespace Milavo.Offline.Services.Common.Repositories
         /// Narrows taken exams by account, course, unit, exam and user together.
         /// </summary>
         Task<IEnumerable<TakenExam>> GetTakenExamsAsync(Guid accountUID, int courseID, int unitId, int examId, Guid userUID);
-        Task<TakenExam> GetTakenExamsAsync(int id);
+        Task<TakenExam> GetTakenExamAsync(int id);
         Task<IEnumerable<TakenExam>> GetTakenExamsAsync(Guid accountUID, int courseID);
         Task AddTakenExamAsync(TakenExam takenExam);
         Task UpdateTakenExamAsync(TakenExam takenExam);

@@ -14,7 +14,7 @@ namespace Milavo.Offline.Services.Common.Repositories
         public TakenExamsRepository(MainDbContext context) => _context = context;
         public async Task<IEnumerable<TakenExam>> GetTakenExamsAsync(Guid accountUID, int courseID, int unitId, int examId, Guid userUID)=>
             await _context.TakenExams.Where(te => te.AccountUID == accountUID && te.CourseID == courseID && te.UnitID == unitId && te.ExamID == examId && te.UserUID == userUID).ToListAsync();
-        public async Task<TakenExam?> GetTakenExamsAsync(int id) => await _context.TakenExams.FindAsync(id);
+        public async Task<TakenExam?> GetTakenExamAsync(int id) => await _context.TakenExams.FindAsync(id);
         public async Task<IEnumerable<TakenExam>> GetTakenExamsAsync(Guid accountUID, int courseID) => await _context.TakenExams.Where(te=>te.AccountUID==accountUID && te.CourseID==courseID).ToListAsync();
         public async Task AddTakenExamAsync(TakenExam takenExam) => await _context.TakenExams.AddAsync(takenExam);
         
@@ -28,8 +28,8 @@ namespace Milavo.Offline.Services.Common.Repositories
         /// </summary>
         public async Task<int> GetNextLocalID()
         {
-            int maxID = await _context.TakenExams.MinAsync(te=>(int?)te.ID) ?? 0;
-            return maxID-13;
+            int minID = await _context.TakenExams.MinAsync(te=>(int?)te.ID) ?? 0;
+            return minID-13;
         }
 
         public async Task SaveChangesAsync()

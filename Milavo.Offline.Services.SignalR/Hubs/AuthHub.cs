@@ -28,12 +28,12 @@ public class AuthHub : Hub
     private readonly IUserRepository _userRepository;
     private readonly ICourseRepository _courseRepository;
     private readonly IMapper _mapper;
-    private readonly NotificationService _commonContext;
+    private readonly NotificationService _notificationService;
     private readonly ITakenExamsRepository _takenExamsRepository;
     private readonly ICompletedUnitsRepository _completedUnitsRepository;
     private readonly IUserTaskRepository _userTaskRepository;
 
-    public AuthHub(ILogger<AuthHub> logger, IAPIService service, IAccountRepository accountRepository, IUserRepository userRepository, ICourseRepository courseRepository, IMapper mapper, NotificationService commonContext, ITakenExamsRepository takenExamsRepository, ICompletedUnitsRepository completedUnitsRepository, IUserTaskRepository userTaskRepository)
+    public AuthHub(ILogger<AuthHub> logger, IAPIService service, IAccountRepository accountRepository, IUserRepository userRepository, ICourseRepository courseRepository, IMapper mapper, NotificationService notificationService, ITakenExamsRepository takenExamsRepository, ICompletedUnitsRepository completedUnitsRepository, IUserTaskRepository userTaskRepository)
     {
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         _service = service ?? throw new ArgumentNullException(nameof(service));
@@ -44,7 +44,7 @@ public class AuthHub : Hub
         _completedUnitsRepository = completedUnitsRepository ?? throw new ArgumentNullException(nameof(completedUnitsRepository));
         _userTaskRepository = userTaskRepository ?? throw new ArgumentNullException(nameof(userTaskRepository));
         _mapper = mapper ?? throw new ArgumentNullException(nameof(mapper));
-        _commonContext = commonContext ?? throw new ArgumentNullException(nameof(commonContext));
+        _notificationService = notificationService ?? throw new ArgumentNullException(nameof(notificationService));
     }
 
     public async Task<AccountDTO> AccountLogin_old(string username, string password)

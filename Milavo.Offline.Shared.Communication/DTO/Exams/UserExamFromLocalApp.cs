@@ -13,10 +13,10 @@ public class UserExamFromLocalApp
     public int PassScore { get; set; }
     public int CourseID { get; set; }
     public int ExamID { get; set; }
-    public List<UserExamAsnwerFromLocalApp> Answers { get; set; } = [];
+    public List<UserExamAnswerFromLocalApp> Answers { get; set; } = [];
 }
 
-public class UserExamAsnwerFromLocalApp
+public class UserExamAnswerFromLocalApp
 {
     public int ExamQID { get; set; }
     public int CorrectTypeID { get; set; }
