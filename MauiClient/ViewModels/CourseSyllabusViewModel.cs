@@ -43,7 +43,6 @@ public partial class CourseSyllabusViewModel : ViewModelBase<CourseSyllabusViewM
                 OnPropertyChanged(nameof(Chapters));
                 OnPropertyChanged(nameof(CourseGender));
                 OnPropertyChanged(nameof(Background));
-            OnPropertyChanged(nameof(Background));
 
                 RefreshCompletionAndLocks();
             };
@@ -89,7 +88,7 @@ public partial class CourseSyllabusViewModel : ViewModelBase<CourseSyllabusViewM
         }
         Repo.Account.SelectedUnit = unit;
         // Exactly one unit across all chapters ends up Selected.
-        foreach (var u in Repo.Account.SelectedCourse.Chapters.SelectMany<ChapterDTO, UnitDTO>(c => c.Units))
+        foreach (var u in Repo.Account.SelectedCourse.Chapters.SelectMany(c => c.Units))
         { 
             u.Selected = u == unit;
         }

@@ -62,7 +62,7 @@ public partial class ExamViewModel : ViewModelBase<ExamViewModel>
 	public void InitializeExam()
 	{
 		// Builds a new exam each time, so earlier answers and times are not kept.
-		Exam = new UIExam(Repo.Account.SelectedUnit.Exam, _client, _repo);
+		Exam = new UIExam(Repo.Account.SelectedUnit.Exam, _client, Repo);
 	}
 }
 
@@ -100,14 +100,13 @@ public partial class UIExam : ObservableObject
 	/// <summary>
 	/// A missing direction setting means right to left.
 	/// </summary>
-	public Microsoft.Maui.FlowDirection FlowDirection => BaseExam.Settings.isLTR.GetValueOrDefault() ? Microsoft.Maui.FlowDirection.LeftToRight : Microsoft.Maui.FlowDirection.RightToLeft;
+	public Microsoft.Maui.FlowDirection FlowDirection => BaseExam.Settings.IsLTR.GetValueOrDefault() ? Microsoft.Maui.FlowDirection.LeftToRight : Microsoft.Maui.FlowDirection.RightToLeft;
 
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(TotalScore))]
 	[NotifyPropertyChangedFor(nameof(TotalTime))]
 	[NotifyPropertyChangedFor(nameof(CorrectCount))]
 	[NotifyPropertyChangedFor(nameof(TotalCount))]
-	[NotifyPropertyChangedFor(nameof(TotalScore))]
 	[NotifyPropertyChangedFor(nameof(PercentCorrect))]
 	bool _ended;
 	public int TotalScore => Questions.Sum(q => q.Score);

@@ -47,8 +47,8 @@ namespace Milavo.Offline.Services.Common.Contexts
 
             // Global converters for SQLite compatibility
             var dateOnlyConverter = new Microsoft.EntityFrameworkCore.Storage.ValueConversion.ValueConverter<DateOnly?, DateTime?>(
-                v => v.HasValue ? v.Value.ToDateTime(TimeOnly.MinValue) : (DateTime?)null,
-                v => v.HasValue ? DateOnly.FromDateTime(v.Value) : (DateOnly?)null
+                v => v.HasValue ? v.Value.ToDateTime(TimeOnly.MinValue) : null,
+                v => v.HasValue ? DateOnly.FromDateTime(v.Value) : null
             );
 
             // List columns are stored as JSON text; a null list stays a null column rather than
@@ -155,7 +155,7 @@ namespace Milavo.Offline.Services.Common.Contexts
                 e.Property(p => p.UID).ValueGeneratedNever();
 
                 e.HasOne(a => a.Unit)
-                 .WithOne(u => (Article?)u.Article)
+                 .WithOne(u => u.Article)
                  .HasForeignKey<Article>(a => a.UnitId)
                  .OnDelete(DeleteBehavior.Cascade);
 
@@ -169,7 +169,7 @@ namespace Milavo.Offline.Services.Common.Contexts
                 e.Property(p => p.UID).ValueGeneratedNever();
 
                 e.HasOne(v => v.Unit)
-                 .WithOne(u => (Video?)u.Video)
+                 .WithOne(u => u.Video)
                  .HasForeignKey<Video>(v => v.UnitId)
                  .OnDelete(DeleteBehavior.Cascade);
 
@@ -181,7 +181,7 @@ namespace Milavo.Offline.Services.Common.Contexts
                 e.Property(p => p.UID).ValueGeneratedNever();
 
                 e.HasOne(g => g.Unit)
-                 .WithOne(u => (Game?)u.Game)
+                 .WithOne(u => u.Game)
                  .HasForeignKey<Game>(g => g.UnitId)
                  .OnDelete(DeleteBehavior.Cascade);
 
@@ -196,7 +196,7 @@ namespace Milavo.Offline.Services.Common.Contexts
                  // Deleting a unit cascades to its exam; attachments and chapters use the default
                  // behavior for their relationship.
                  e.HasOne(x => x.Unit)
-                  .WithOne(u => (Exam?)u.Exam)
+                  .WithOne(u => u.Exam)
                   .HasForeignKey<Exam>(x => x.UnitId)
                   .OnDelete(DeleteBehavior.Cascade);
 

@@ -29,11 +29,11 @@ namespace Milavo.Offline.Shared.Communication.DTO
             {
                 // Parsed only once: after the cache is filled, later edits to answersJson are not
                 // reflected until Answers is set to null.
-                if (this._answers is null && !string.IsNullOrWhiteSpace(this.answersJson))
+                if (this._answers is null && !string.IsNullOrWhiteSpace(AnswersJson))
                 {
                     // A null JSON literal yields null here and the Select below throws; malformed
                     // text throws a JsonException from this getter.
-                    var parsedAnswers = JsonSerializer.Deserialize<List<ExamAnswer2DTO>>(this.answersJson);
+                    var parsedAnswers = JsonSerializer.Deserialize<List<ExamAnswer2DTO>>(AnswersJson);
                     this._answers = new ObservableCollection<ExamAnswerDTO>(
                         parsedAnswers.Select(a => new ExamAnswerDTO
                         {
