@@ -56,18 +56,11 @@ namespace Milavo.Offline.Services.CloudClient
                 var response = await _httpClient.PostAsync("auth/login", content)
                                                 .ConfigureAwait(false);
 
-                // Reading the body as a string first still leaves it readable below, because
-                // HttpClient buffers the whole response by default before returning.
-                var responseContent = await response.Content.ReadAsStringAsync()
-                                                            .ConfigureAwait(false);
-
                 // Login has no 401 refresh path. A rejected sign-in throws HttpRequestException
                 // from here and is logged by the first catch.
                 response.EnsureSuccessStatusCode();
 
-                var responseObj = await response.Content.ReadFromJsonAsync<LoginResponse>().ConfigureAwait(false);
-
-                return responseObj;
+                return await response.Content.ReadFromJsonAsync<LoginResponse>().ConfigureAwait(false);
             }
             catch (HttpRequestException ex)
             {
@@ -96,9 +89,7 @@ namespace Milavo.Offline.Services.CloudClient
 
                 response.EnsureSuccessStatusCode();
 
-                var responseObj = await response.Content.ReadFromJsonAsync<VideoURL>().ConfigureAwait(false);
-
-                return responseObj;
+                return await response.Content.ReadFromJsonAsync<VideoURL>().ConfigureAwait(false);
             }
             catch (HttpRequestException ex)
             {
@@ -175,9 +166,7 @@ namespace Milavo.Offline.Services.CloudClient
                 // Case-insensitive matching lets camelCase JSON fill PascalCase properties.
                 // DateTimeConverter handles the service's date fields.
                 var options = new JsonSerializerOptions() { PropertyNameCaseInsensitive = true, Converters = { new DateTimeConverter() } };
-                var responseObj = await response.Content.ReadFromJsonAsync<List<SyncVideoResponse>>(options).ConfigureAwait(false);
-
-                return responseObj;
+                return await response.Content.ReadFromJsonAsync<List<SyncVideoResponse>>(options).ConfigureAwait(false);
             }
             catch (HttpRequestException ex)
             {
@@ -204,14 +193,9 @@ namespace Milavo.Offline.Services.CloudClient
                 var response = await _httpClient.PostAsync($"auth/refresh-token?token={Uri.EscapeDataString(refreshToken ?? string.Empty)}", null)
                                                 .ConfigureAwait(false);
 
-                var responseContent = await response.Content.ReadAsStringAsync()
-                                                            .ConfigureAwait(false);
-
                 response.EnsureSuccessStatusCode();
 
-                var responseObj = await response.Content.ReadFromJsonAsync<LoginResponse>().ConfigureAwait(false);
-
-                return responseObj;
+                return await response.Content.ReadFromJsonAsync<LoginResponse>().ConfigureAwait(false);
             }
             catch (HttpRequestException ex)
             {
@@ -311,9 +295,6 @@ namespace Milavo.Offline.Services.CloudClient
                 var response = await _httpClient.PostAsync($"local-app/user-games", JsonContent.Create<List<Common.GameEventToCloud>>([data]))
                                                 .ConfigureAwait(false);
 
-                var responseContent = await response.Content.ReadAsStringAsync()
-                                                            .ConfigureAwait(false);
-
                 if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && !retried)
                 {
                     var user = await _userRepo.GetUserByTokenAsync(token);
@@ -372,9 +353,6 @@ namespace Milavo.Offline.Services.CloudClient
 
                 var response = await _httpClient.PostAsync($"local-app/user-exams", JsonContent.Create<List<Shared.Communication.DTO.Exams.UserExamFromLocalApp>>([data]))
                                                 .ConfigureAwait(false);
-
-                var responseContent = await response.Content.ReadAsStringAsync()
-                                                            .ConfigureAwait(false);
 
                 if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && !retried)
                 {
@@ -435,9 +413,6 @@ namespace Milavo.Offline.Services.CloudClient
                 // sent as value=true.
                 var response = await _httpClient.PostAsync($"local-app/completed/{data.Unit}/{data.User}?value={data.Value.ToString().ToLower()}", null)
                                                 .ConfigureAwait(false);
-
-                var responseContent = await response.Content.ReadAsStringAsync()
-                                                            .ConfigureAwait(false);
 
                 if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && !retried)
                 {
@@ -529,9 +504,7 @@ namespace Milavo.Offline.Services.CloudClient
                 response.EnsureSuccessStatusCode();
 
                 var options = new JsonSerializerOptions() { PropertyNameCaseInsensitive = true, Converters = { new DateTimeConverter() } };
-                var responseObj = await response.Content.ReadFromJsonAsync<UsagesResponse>(options).ConfigureAwait(false);
-
-                return responseObj;
+                return await response.Content.ReadFromJsonAsync<UsagesResponse>(options).ConfigureAwait(false);
             }
             catch (HttpRequestException ex)
             {
@@ -566,9 +539,6 @@ namespace Milavo.Offline.Services.CloudClient
                 var response = await _httpClient.PostAsync($"local-app/user-task", JsonContent.Create<List<UserTaskFromLocalApp>>([data]))
                                                 .ConfigureAwait(false);
 
-                var responseContent = await response.Content.ReadAsStringAsync()
-                                                            .ConfigureAwait(false);
-
                 if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && !retried)
                 {
                     var user = await _userRepo.GetUserByTokenAsync(token);
@@ -578,17 +548,15 @@ namespace Milavo.Offline.Services.CloudClient
                         throw new Exception("Unable to get refresh token: no user");
                     }
 
-                    // Same refresh step as in the other methods, with the result stored under a
-                    // different local name.
-                    var refreshed = await RefreshTokenAsync(user.RefreshToken);
+                    var responseRefresh = await RefreshTokenAsync(user.RefreshToken);
 
-                    if (refreshed is not null)
+                    if (responseRefresh is not null)
                     {
-                        user.Token = refreshed.AccessToken;
-                        user.RefreshToken = refreshed.RefreshToken;
+                        user.Token = responseRefresh.AccessToken;
+                        user.RefreshToken = responseRefresh.RefreshToken;
                         await _userRepo.SaveChangesAsync();
 
-                        await PostUserTask(refreshed.AccessToken, data, true);
+                        await PostUserTask(responseRefresh.AccessToken, data, true);
                         return;
                     }
 
@@ -714,21 +682,13 @@ namespace Milavo.Offline.Services.CloudClient
                     throw new Exception("Unable to get refresh token");
                 }
 
-
-                // The body is buffered here before the status check, so it can still be
-                // deserialized below.
-                var responseContent = await response.Content.ReadAsStringAsync()
-                                                            .ConfigureAwait(false);
-
                 response.EnsureSuccessStatusCode();
 
 				// Uses CustomJsonConverter, while the other fetches use DateTimeConverter, so
 				// account fields are read with different conversion rules.
 				var options = new JsonSerializerOptions() { Converters = { new CustomJsonConverter() }, PropertyNameCaseInsensitive = true };
 
-				var responseObj = await response.Content.ReadFromJsonAsync<AccountResponse>(options).ConfigureAwait(false);
-
-				return responseObj;
+				return await response.Content.ReadFromJsonAsync<AccountResponse>(options).ConfigureAwait(false);
 			}
 			catch (HttpRequestException ex)
 			{
@@ -793,9 +753,7 @@ namespace Milavo.Offline.Services.CloudClient
                 response.EnsureSuccessStatusCode();
 
                 var options = new JsonSerializerOptions() { PropertyNameCaseInsensitive = true, Converters = { new DateTimeConverter() } };
-                var responseObj = await response.Content.ReadFromJsonAsync<List<CourseDatesResponse>>(options).ConfigureAwait(false);
-
-                return responseObj;
+                return await response.Content.ReadFromJsonAsync<List<CourseDatesResponse>>(options).ConfigureAwait(false);
             }
             catch (HttpRequestException ex)
             {
@@ -857,9 +815,7 @@ namespace Milavo.Offline.Services.CloudClient
                 response.EnsureSuccessStatusCode();
 
                 var options = new JsonSerializerOptions() { PropertyNameCaseInsensitive = true, Converters = { new DateTimeConverter() } };
-                var responseObj = await response.Content.ReadFromJsonAsync<SyncResponse>(options).ConfigureAwait(false);
-
-                return responseObj;
+                return await response.Content.ReadFromJsonAsync<SyncResponse>(options).ConfigureAwait(false);
             }
             catch (HttpRequestException ex)
             {
@@ -921,13 +877,8 @@ namespace Milavo.Offline.Services.CloudClient
                 response.EnsureSuccessStatusCode();
 
 				var options = new JsonSerializerOptions() { PropertyNameCaseInsensitive = true, Converters = { new DateTimeConverter() } };
-                // Reading the body here does not consume it, because the content is buffered, so
-                // ReadFromJsonAsync below still gets the full JSON.
-                var responseString = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
-				var responseObj = await response.Content.ReadFromJsonAsync<List<CoursesResponse>>(options).ConfigureAwait(false);
-
-				return responseObj;
+				return await response.Content.ReadFromJsonAsync<List<CoursesResponse>>(options).ConfigureAwait(false);
 			}
 			catch (HttpRequestException ex)
 			{

@@ -349,8 +349,7 @@ public class AuthHub : Hub
 
             await _accountRepository.SaveChangesAsync(); // Save changes here
 
-            var accountDTO = _mapper.Map<AccountDTO>(account);
-            return accountDTO;
+            return _mapper.Map<AccountDTO>(account);
         }
         catch (Exception ex)
         {
@@ -451,8 +450,7 @@ public class AuthHub : Hub
                 }
                 course.Chapters = course.Chapters.OrderBy(c => c.SortID).ToList();
             }
-            var accountDTO = _mapper.Map<AccountDTO>(account);
-            return accountDTO;
+            return _mapper.Map<AccountDTO>(account);
         }
         catch (Exception ex)
         {
