@@ -121,7 +121,7 @@ public class AccountSyncService(
                     UID = userResponse.Uid,
                     FirstName = userResponse.FirstName,
                     LastName = userResponse.LastName,
-                    Type = (UserType)(userResponse.TypeId ?? 1),
+                    Type = (UserType)(userResponse.TypeId ?? (int)UserType.Parent),
                     Email = userResponse.Email,
                     Mobile = userResponse.Mobile,
                     IsMale = userResponse.IsMale ?? true,

@@ -1,6 +1,7 @@
 using MauiClient;
 using MauiClient.ViewModels;
 using MauiDispatcher;
+using Milavo.Offline.Shared.Communication;
 
 // Does the platform's part, which MAUI has no platform for here, and no more: a dispatcher, the
 // app, its window with a handler, and the Shell's first page, which appears and loads the account.
@@ -19,7 +20,7 @@ for (int i = 0; i < 300 && vm.Busy; i++)
 
 Console.WriteLine(vm.Repo.OnlineColorString);
 if (vm.Error != null)
-    Console.WriteLine($"Could not connect to the server at 127.0.0.1:7068: {vm.Error}");
+    Console.WriteLine($"Could not connect to the server at 127.0.0.1:{TenantTools.TenantPort}: {vm.Error}");
 else if (vm.NeedsLogin)
     Console.WriteLine("No stored account: the page asks for a user name and password.");
 else
