@@ -73,7 +73,7 @@ public class CompletedQService(
                 // is set aside; after any other failure it is kept and tried again after the 10
                 // second wait.
                 if (data == null)
-                    throw new InvalidDataException($"Failed to deserialize GameEventToCloud " + filePath);
+                    throw new InvalidDataException($"Failed to deserialize CompletedCommand: {filePath}");
 
                 var user = await userRepository.GetUserAsync(data.User);
                 if (user == null)
@@ -87,7 +87,7 @@ public class CompletedQService(
                 // the user named in the record.
                 var mainUser = userRepository.GetMainUser(account.UID);
                 if (mainUser == null)
-                    throw new InvalidDataException($"Failed to get main user for account " + account.Name);
+                    throw new InvalidDataException($"Failed to get main user for account {account.Name}");
 
 
                 await apiService.PostCompleted(mainUser.Token, data);

@@ -70,7 +70,7 @@ public class ExamQService(
                 // A file that cannot be read or resolved is set aside; any other throw below keeps
                 // the file in the queue and retries it after 10 seconds.
                 if (data == null)
-                    throw new InvalidDataException($"Failed to deserialize GameEventToCloud " + filePath);
+                    throw new InvalidDataException($"Failed to deserialize UserExamFromLocalApp: {filePath}");
 
                 var user = await userRepository.GetUserAsync(data.UserUid);
                 if (user == null)
@@ -84,7 +84,7 @@ public class ExamQService(
                 // the exam's own user.
                 var mainUser = userRepository.GetMainUser(account.UID);
                 if (mainUser == null)
-                    throw new InvalidDataException($"Failed to get main user for account " + account.Name);
+                    throw new InvalidDataException($"Failed to get main user for account {account.Name}");
 
                 await apiService.PostUserExams(mainUser.Token, data);
 

@@ -63,7 +63,7 @@ public class GameQService(
                     new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
                 if (data == null)
-                    throw new InvalidDataException($"Failed to deserialize GameEventToCloud " + filePath);
+                    throw new InvalidDataException($"Failed to deserialize GameEventToCloud: {filePath}");
 
                 var user = await userRepository.GetUserAsync(data.UserUid);
                 if (user == null)
@@ -75,7 +75,7 @@ public class GameQService(
 
                 var mainUser = userRepository.GetMainUser(account.UID);
                 if (mainUser == null)
-                    throw new InvalidDataException($"Failed to get main user for account " + account.Name);
+                    throw new InvalidDataException($"Failed to get main user for account {account.Name}");
 
                 await apiService.PostUserGames(mainUser.Token, data);
 

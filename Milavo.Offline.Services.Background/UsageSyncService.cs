@@ -148,8 +148,8 @@ namespace Milavo.Offline.Services.Background
 
 								if (localTE == null)
 								{
-									// New rows start with FlagForDelete false by default, and line
-									// 151 sets it false as well.
+									// New rows start with FlagForDelete false by default, and it is
+									// set false below as well.
 									localTE = new Common.Entities.TakenExam { ID = te.ID };
 									await takenExamsRepository.AddTakenExamAsync(localTE);
 								}
@@ -201,7 +201,7 @@ namespace Milavo.Offline.Services.Background
 								if (localCU == null)
 								{
 									// Like new exams, these new units are not in completedUnits,
-									// so the loop at 190 does not notify clients about them.
+									// so neither loop over it notifies clients about them.
 									localCU = new CompletedUnit { AccountUID = account.UID, CourseID = course.ID, UnitID = cu.UnitID, UserUID = cu.UserUID };
 									await completedUnitsRepository.AddCompletedUnitAsync(localCU);
 								}
@@ -230,7 +230,7 @@ namespace Milavo.Offline.Services.Background
 								var remoteTasks = usage.UserTasks ?? Enumerable.Empty<CloudClient.Models.UserTaskResponse>();
 
 								// Tasks are scoped to the course through their unit's chapter.
-								// Remote tasks for units outside this course are ignored at 216
+								// Remote tasks for units outside this course are skipped below
 								// and are not counted as deletions.
 								var courseUnitIds = await db.Units.Where(u => u.Chapter.CourseId == course.ID).Select(u => u.ID).ToListAsync(stoppingToken);
 								// Only tasks of the main user are loaded. A remote task with a

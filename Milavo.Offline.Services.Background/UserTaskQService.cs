@@ -61,7 +61,6 @@ namespace Milavo.Offline.Services.Background
 					var accountRepository = scope.ServiceProvider.GetRequiredService<IAccountRepository>();
 					var userRepository = scope.ServiceProvider.GetRequiredService<IUserRepository>();
 
-					// Usage posted event
 					string json = await File.ReadAllTextAsync(filePath, stoppingToken);
 					// A file that fails to parse or resolve is set aside below, so it does not
 					// block the older files behind it.
